@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -9,7 +10,7 @@ using System.Threading;
 namespace NorvavanUpdate {
     internal static class Program {
         #region Variables
-        internal const string WebAddress = "https://updates.example";
+        internal static readonly string WebAddress = ConfigurationManager.AppSettings["WebAddress"] ?? "https://updates.example";
 
         private static readonly string[] Files = {
             "norvavan.exe", "epplus.dll"

@@ -136,7 +136,7 @@ namespace Norvavan
             return (value * 9 / 5) + 32;
         }
 
-        public static (Excel.Application app, Excel.Worksheet sheet) FindExcelWorksheet(string sheetName)
+        public static (Excel.Application xl, Excel.Worksheet ws) FindExcelWorksheet(string sheetName)
         {
             List<Process> excelProcessList = new List<Process>();
             excelProcessList.AddRange(Process.GetProcessesByName("excel"));
@@ -252,7 +252,7 @@ namespace Norvavan
                 return (status, null);
         }
 
-        public static (HttpStatusCode status, byte[] result) HttpGet(string url)
+        public static (HttpStatusCode Status, byte[] Data) HttpGet(string url)
         {
             var rval = HttpGet(url, HttpMethod.Get);
             var status = rval.status;
@@ -291,7 +291,7 @@ namespace Norvavan
                 return (status, default(T));
         }
 
-        public static (HttpStatusCode status, byte[] result) HttpPost<T>(string url, T postObject, string filename = null)
+        public static (HttpStatusCode HttpStatusCode, byte[] Response) HttpPost<T>(string url, T postObject, string filename = null)
         {
             var postBuffer = StructureToByteArray<T>(postObject);
             var rval = HttpGet(url, HttpMethod.Post, postBuffer, 30000, filename);

@@ -1,7 +1,3 @@
-using Norvavan.Devices.FuelRig;
-using Norvavan.Types;
-using Norvavan.Utilities;
-using Norvavan.Widgets.Custom;
 using Microsoft.Win32;
 using mshtml;
 using OfficeOpenXml;

@@ -174,7 +174,7 @@ namespace Norvavan
                             {
                                 if (App.ForceVersion == -1)
                                 {
-                                    Helper.HttpPost<byte[]>($"http://{serverEp.Address}/SENSORMAP", new byte[0]);
+                                    Helper.HttpPost<byte[]>($"http://{serverEp.Address}/SENSORMAP", postObject: new byte[0]);
                                     App.ForceSerial = string.Empty;
                                     App.ForceVersion = 0;
                                 }
