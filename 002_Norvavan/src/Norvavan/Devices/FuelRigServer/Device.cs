@@ -508,7 +508,7 @@ namespace Norvavan.Devices.FuelRigServer
 									break;
 								case 2:
 									suffix = "lbs";
-									fillTime = Helper.Kgs2Lbs(value) / density / flowRate;
+									fillTime = SetWeight(value, false) / density / flowRate;
 									break;
 								case 3:
 									suffix = "ltrs";

@@ -392,7 +392,7 @@ namespace Norvavan.Devices.SimpleTimer
                                 break;
                             case 2:
                                 suffix = "lbs";
-                                fillTime = Helper.Kgs2Lbs(value) / density / alps;
+                                fillTime = SetWeight(value, false) / density / alps;
                                 break;
                             case 3:
                                 suffix = "ltrs";
