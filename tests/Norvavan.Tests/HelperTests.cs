@@ -71,6 +71,22 @@ namespace Norvavan.Tests
         }
 
         [Fact]
+        public void HttpPostOfRawBytesReadsTheReplyAsAStructure()
+        {
+            var reply = new WEIGHTCALIBRATION { Divisor = 12.5f, Max = 4000, Low = 900, Empty = 300 };
+            using (var device = new FakeServer(HttpStatusCode.OK, Helper.StructureToByteArray(reply)))
+            {
+                var (status, calibration) = Helper.HttpPost<WEIGHTCALIBRATION>(device.Url + "/SETWEIGHT", Helper.StructureToByteArray(42.5f));
+
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(42.5f, Helper.ByteArrayToStructure<float>(device.Received));
+                Assert.Equal(12.5f, calibration.Divisor);
+                Assert.Equal(4000, calibration.Max);
+                Assert.Equal(300, calibration.Empty);
+            }
+        }
+
+        [Fact]
         public void AnAnswerThatIsNotOkGivesItsStatusWithoutData()
         {
             using (var device = new FakeServer(HttpStatusCode.NotFound, new byte[0]))
