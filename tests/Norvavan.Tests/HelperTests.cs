@@ -121,5 +121,13 @@ namespace Norvavan.Tests
 
             Assert.Throws<ArgumentException>(() => Helper.ByteArrayToStructure<CONFIG>(bytes.Take(bytes.Length - 1).ToArray()));
         }
+
+        [Fact]
+        public void StructureToCharArrayGivesOneCharForEachByteOfTheStructure()
+        {
+            var request = new FUELREQUEST { CarIndex = 2, FillTime = 12.5f, Lock = 1 };
+
+            Assert.Equal(Helper.StructureToByteArray(request).Select(b => (char)b), Helper.StructureToCharArray(request));
+        }
     }
 }

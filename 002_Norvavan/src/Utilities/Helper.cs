@@ -82,14 +82,14 @@ namespace Norvavan
         public static char[] StructureToCharArray<T>(T structure)
         {
             int rsize = Marshal.SizeOf<T>(structure);
-            char[] rdata = new char[rsize];
+            byte[] rdata = new byte[rsize];
 
             IntPtr buffer = Marshal.AllocHGlobal(rsize);
             Marshal.StructureToPtr<T>(structure, buffer, false);
             Marshal.Copy(buffer, rdata, 0, rsize);
             Marshal.DestroyStructure(buffer, typeof(T));
             Marshal.FreeHGlobal(buffer);
-            return rdata;
+            return Array.ConvertAll(rdata, b => (char)b);
         }
 
         public static void Copy<T>(ref T source, ref T destination)
