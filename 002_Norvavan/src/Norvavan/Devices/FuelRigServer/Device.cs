@@ -538,6 +538,7 @@ namespace Norvavan.Devices.FuelRigServer
 											Browser.InvokeScript("SetExcelTime", value, suffix);
 										}));
 									}
+									FillSyncTimer.Start();
 									return;
 								}
 							}

@@ -414,6 +414,7 @@ namespace Norvavan.Devices.SimpleTimer
                             {
                                 SetExcelCellColour(sheet, cells[1], XlRgbColor.rgbGreen);
                                 Browser?.Dispatcher.Invoke(() => { Browser.InvokeScript("SetExcelTime", value, suffix); });
+                                FillSyncTimer.Start();
                                 return;
                             }
                         }
