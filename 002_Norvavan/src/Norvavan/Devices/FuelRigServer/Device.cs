@@ -763,7 +763,7 @@ namespace Norvavan.Devices.FuelRigServer
 						count++;
 					}
 					range.FormulaR1C1 = objects;
-					range.Hyperlinks.Delete();
+					if (clear) range.Hyperlinks.Delete();
 					foreach (EXCELHYPERLINK item in links)
 					{
 						worksheet.Hyperlinks.Add(worksheet.Cells[item.Row, item.Col], item.Address, "", "", "Telemetry");
