@@ -191,16 +191,20 @@ namespace Norvavan
                     udpClient.Close();
                 });
 
-                // Delete devices with changed IP addresses
-                Devices.Where(x => string.IsNullOrEmpty(x.Type.SerialNo) || x.Type.Gone).ToList().ForEach(x =>
+                // The device list and the window belong to the UI thread
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Dispatcher.Invoke(new Action(() => RemoveDevice(x, false)));
-                });
+                    // Delete devices with changed IP addresses
+                    Devices.Where(x => string.IsNullOrEmpty(x.Type.SerialNo) || x.Type.Gone).ToList().ForEach(x =>
+                    {
+                        RemoveDevice(x, false);
+                    });
 
-                // Remove devices without serno and gone from known list
-                Devices.RemoveAll(x => x.Type == null || string.IsNullOrEmpty(x.Type.SerialNo) || x.Type.Gone);
+                    // Remove devices without serno and gone from known list
+                    Devices.RemoveAll(x => x.Type == null || string.IsNullOrEmpty(x.Type.SerialNo) || x.Type.Gone);
+                }));
 
-                for (int n = 0; n < (IsVisible ? 5 : 10); n++)
+                for (int n = 0; n < (!App.Quitting && Dispatcher.Invoke(() => IsVisible) ? 5 : 10); n++)
                     if (!App.Quitting)
                         Thread.Sleep(1000);
             }
