@@ -94,7 +94,7 @@ namespace Norvavan.Devices.FuelBowser
                 int p2 = Helper.ToInt(((HTMLInputElement)Document.getElementById("Pin2")).value, -1);
                 int p3 = Helper.ToInt(((HTMLInputElement)Document.getElementById("Pin3")).value, -1);
                 int p4 = Helper.ToInt(((HTMLInputElement)Document.getElementById("Pin4")).value, -1);
-                if (p1 + p2 + p3 + p4 >= 0)
+                if (p1 >= 0 && p2 >= 0 && p3 >= 0 && p4 >= 0)
                 {
                     FuelBowser.Config.PinCode[0] = (byte)p1;
                     FuelBowser.Config.PinCode[1] = (byte)p2;

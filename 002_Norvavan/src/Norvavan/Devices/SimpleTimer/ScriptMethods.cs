@@ -356,7 +356,7 @@ namespace Norvavan.Devices.SimpleTimer
                 var c3 = Helper.ToInt(((mshtml.IHTMLInputElement)Document.getElementById("Pin3")).value, -1);
                 var c4 = Helper.ToInt(((mshtml.IHTMLInputElement)Document.getElementById("Pin4")).value, -1);
 
-                if ((c1 + c2 + c3 + c4) >= 0)
+                if (c1 >= 0 && c2 >= 0 && c3 >= 0 && c4 >= 0)
                 {
                     SimpleTimer.Config.PinCode[0] = (byte)c1;
                     SimpleTimer.Config.PinCode[1] = (byte)c2;
