@@ -120,7 +120,7 @@ namespace Norvavan.Devices.FuelRigServer
                 ((IHTMLInputElement)Document.getElementById("WeightActual")).value = "999.9";
             }
 
-            string message = (FuelRig.Config.ShowAsKg) ? string.Format("Set weight to {0:0.0}kgs", scaleWeight) : string.Format("Set weight to {0:0.0}lbs", DeviceBase.GetWeight(scaleWeight, false));
+            string message = (FuelRig.Config.ShowAsKg) ? string.Format("Set weight to {0:0.0}kgs", scaleWeight) : string.Format("Set weight to {0:0.0}lbs", scaleWeight);
 
             if (MessageBox.Show(message, "Are you sure?",
                 MessageBoxButton.YesNo) == MessageBoxResult.Yes)
@@ -129,7 +129,7 @@ namespace Norvavan.Devices.FuelRigServer
                 {
                     (HttpStatusCode statusCode, WEIGHTCALIBRATION calibration) result
                         = Helper.HttpPost<WEIGHTCALIBRATION>("http://" + FuelRig.IpAddress + "/SETWEIGHT",
-                            Helper.StructureToByteArray(DeviceBase.GetWeight(scaleWeight, FuelRig.Config.ShowAsKg)));
+                            Helper.StructureToByteArray(DeviceBase.SetWeight(scaleWeight, FuelRig.Config.ShowAsKg)));
 
                     if (result.statusCode == HttpStatusCode.OK)
                     {
@@ -162,7 +162,7 @@ namespace Norvavan.Devices.FuelRigServer
                 ((IHTMLInputElement)Document.getElementById("FuelTemperatureActual")).value = "999.9";
             }
 
-            string message = (FuelRig.Config.ShowAsC) ? string.Format("Set fuel temperature to {0:0.0}'c", temperature) : string.Format("Set fuel temperature to {0:0.0}'f", DeviceBase.GetTemperature(temperature, false));
+            string message = (FuelRig.Config.ShowAsC) ? string.Format("Set fuel temperature to {0:0.0}'c", temperature) : string.Format("Set fuel temperature to {0:0.0}'f", temperature);
 
             if (MessageBox.Show(message, "Are you sure?",
                 MessageBoxButton.YesNo) == MessageBoxResult.Yes)
@@ -171,7 +171,7 @@ namespace Norvavan.Devices.FuelRigServer
                 {
                     (HttpStatusCode statusCode, float offset) result
                         = Helper.HttpPost<float>("http://" + FuelRig.IpAddress + "/SETFUELTEMPERATURE", 
-                            Helper.StructureToByteArray(DeviceBase.GetTemperature(temperature, FuelRig.Config.ShowAsC)));
+                            Helper.StructureToByteArray(DeviceBase.SetTemperature(temperature, FuelRig.Config.ShowAsC)));
 
                     if (result.statusCode == HttpStatusCode.OK)
                     {
@@ -201,7 +201,7 @@ namespace Norvavan.Devices.FuelRigServer
                 ((IHTMLInputElement)Document.getElementById("AmbientTemperatureActual")).value = "999.9";
             }
 
-            string message = (FuelRig.Config.ShowAsC) ? string.Format("Set ambient temperature to {0:0.0}'c", temperature) : string.Format("Set ambient temperature to {0:0.0}'f", DeviceBase.GetTemperature(temperature, false));
+            string message = (FuelRig.Config.ShowAsC) ? string.Format("Set ambient temperature to {0:0.0}'c", temperature) : string.Format("Set ambient temperature to {0:0.0}'f", temperature);
 
             if (MessageBox.Show(message, "Are you sure?",
                 MessageBoxButton.YesNo) == MessageBoxResult.Yes)
@@ -210,7 +210,7 @@ namespace Norvavan.Devices.FuelRigServer
                 {
                     (HttpStatusCode statusCode, float offset) result
                         = Helper.HttpPost<float>("http://" + FuelRig.IpAddress + "/SETAMBIENTTEMPERATURE", 
-                            Helper.StructureToByteArray(DeviceBase.GetTemperature(temperature, FuelRig.Config.ShowAsC)));
+                            Helper.StructureToByteArray(DeviceBase.SetTemperature(temperature, FuelRig.Config.ShowAsC)));
 
                     if (result.statusCode == HttpStatusCode.OK)
                     {

@@ -155,6 +155,8 @@ namespace Norvavan.Devices
 
         internal static float GetTemperature(float c, bool showAsC) => showAsC ? c : Helper.C2F(c);
 
+        internal static float SetTemperature(float value, bool showAsC) => showAsC ? value : (value - 32) * 5 / 9;
+
         #endregion
     }
 }

@@ -203,10 +203,10 @@ namespace Norvavan.Devices.FuelBowser
                 weight = 999.99f;
                 ((HTMLInputElement)Document.getElementById("WeightActual")).value = "999.9";
             }
-            var t = FuelBowser.Config.ShowAsKg ? $"Set weight to {weight:0.0}kgs" : $"Set weight to {DeviceBase.GetWeight(weight, false):0.0}lbs";
+            var t = FuelBowser.Config.ShowAsKg ? $"Set weight to {weight:0.0}kgs" : $"Set weight to {weight:0.0}lbs";
             if (MessageBox.Show(t, "Are you sure?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                (HttpStatusCode HttpStatusCode, WEIGHTCALIBRATION Response) response = Helper.HttpPost<WEIGHTCALIBRATION>("http://" + FuelBowser.IpAddress + "/SETWEIGHT", Helper.StructureToByteArray<float>(DeviceBase.GetWeight(weight, FuelBowser.Config.ShowAsKg)));
+                (HttpStatusCode HttpStatusCode, WEIGHTCALIBRATION Response) response = Helper.HttpPost<WEIGHTCALIBRATION>("http://" + FuelBowser.IpAddress + "/SETWEIGHT", Helper.StructureToByteArray<float>(DeviceBase.SetWeight(weight, FuelBowser.Config.ShowAsKg)));
                 if (response.HttpStatusCode == HttpStatusCode.OK)
                 {
                     ((HTMLInputElement)Document.getElementById("SystemDivisor")).value = string.Format("{0:0.0000}", response.Response.Divisor);
@@ -231,10 +231,10 @@ namespace Norvavan.Devices.FuelBowser
                 temperature = 999.9f;
                 ((HTMLInputElement)Document.getElementById("FuelTemperatureActual")).value = "999.9";
             }
-            var t = FuelBowser.Config.ShowAsC ? $"Set fuel temperature to {temperature:0.0}'c" : $"Set fuel temperature to {DeviceBase.GetTemperature(temperature, false):0.0}'f";
+            var t = FuelBowser.Config.ShowAsC ? $"Set fuel temperature to {temperature:0.0}'c" : $"Set fuel temperature to {temperature:0.0}'f";
             if (MessageBox.Show(t, "Are you sure?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                (HttpStatusCode HttpStatusCode, float Response) response = Helper.HttpPost<float>("http://" + FuelBowser.IpAddress + "/SETFUELTEMPERATURE", Helper.StructureToByteArray<float>(DeviceBase.GetTemperature(temperature, FuelBowser.Config.ShowAsC)));
+                (HttpStatusCode HttpStatusCode, float Response) response = Helper.HttpPost<float>("http://" + FuelBowser.IpAddress + "/SETFUELTEMPERATURE", Helper.StructureToByteArray<float>(DeviceBase.SetTemperature(temperature, FuelBowser.Config.ShowAsC)));
                 if (response.HttpStatusCode == HttpStatusCode.OK)
                 {
                     ((HTMLInputElement)Document.getElementById("SystemFuelOffset")).value = $"{response.Response:0.0}";
@@ -256,10 +256,10 @@ namespace Norvavan.Devices.FuelBowser
                 temperature = 999.9f;
                 ((HTMLInputElement)Document.getElementById("AmbientTemperatureActual")).value = "999.9";
             }
-            var t = FuelBowser.Config.ShowAsC ? $"Set ambient temperature to {temperature:0.0}'c" : $"Set ambient temperature to {DeviceBase.GetTemperature(temperature, false):0.0}'f";
+            var t = FuelBowser.Config.ShowAsC ? $"Set ambient temperature to {temperature:0.0}'c" : $"Set ambient temperature to {temperature:0.0}'f";
             if (MessageBox.Show(t, "Are you sure?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                (HttpStatusCode HttpStatusCode, float Response) response = Helper.HttpPost<float>("http://" + FuelBowser.IpAddress + "/SETAMBIENTTEMPERATURE", Helper.StructureToByteArray<float>(DeviceBase.GetTemperature(temperature, FuelBowser.Config.ShowAsC)));
+                (HttpStatusCode HttpStatusCode, float Response) response = Helper.HttpPost<float>("http://" + FuelBowser.IpAddress + "/SETAMBIENTTEMPERATURE", Helper.StructureToByteArray<float>(DeviceBase.SetTemperature(temperature, FuelBowser.Config.ShowAsC)));
                 if (response.HttpStatusCode == HttpStatusCode.OK)
                 {
                     ((HTMLInputElement)Document.getElementById("SystemAmbientOffset")).value = $"{response.Response:0.0}";
