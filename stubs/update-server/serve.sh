@@ -3,7 +3,7 @@
 # that NorvavanUpdate downloads from /update/getupdate/NORVAVAN, and serves it on 127.0.0.1 with Python's http.server.
 # Usage: serve.sh [release folder] [port]   (defaults: Norvavan's build output, 8080)
 set -e
-release=$(cd "${1:-$(dirname "$0")/../../002_Norvavan/bin/Debug/net48}" && pwd)
+release=$(cd "${1:-$(dirname "$0")/../../Norvavan/bin/Debug/net48}" && pwd)
 port=${2:-8080}
 root=$(mktemp -d)
 mkdir -p "$root/update/getupdate"
