@@ -15,7 +15,7 @@ namespace Norvavan
     {
         internal MainWindow Main { get; set; }
         internal Devices.DeviceBase Device { get; set; }
-        public IHTMLDocument3 Browser { get; set; }
+        public IHTMLDocument3 Document { get; set; }
 
         internal DeviceWindow(Devices.DeviceBase device, string page = "Config")
         {
@@ -82,9 +82,9 @@ namespace Norvavan
 
         private void Web_LoadCompleted(object sender, NavigationEventArgs e)
         {
-            Browser = (IHTMLDocument3)Web.Document;
+            Document = (IHTMLDocument3)Web.Document;
 
-            Device.ConfigWindowOpened(Web, (IHTMLDocument3)Web.Document);
+            Device.ConfigWindowOpened(Web, Document);
         }
 
         private void Window_Closed(object sender, EventArgs e)

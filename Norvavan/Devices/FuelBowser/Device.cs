@@ -178,66 +178,66 @@ namespace Norvavan.Devices.FuelBowser
             var lowThreshold = (Config.Settings.Low - Config.Settings.Zerotare) / Config.Settings.Divisor;
             var emptyThreshold = (Config.Settings.Empty - Config.Settings.Zerotare) / Config.Settings.Divisor;
 
-            Window.Browser.getElementById("DashWeight").innerHTML = string.Format("{0:0.0}", GetWeight(liveData.Kg, Config.ShowAsKg));
-            Window.Browser.getElementById("DashFluid").innerHTML = string.Format("{0:0.0}", liveData.Kg / liveData.Density);
-            Window.Browser.getElementById("DashTemp").innerHTML = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
-            Window.Browser.getElementById("DashCurrentBar").setAttribute("value", Math.Round(liveData.Full, 0).ToString() + "%", 1);
-            Window.Browser.getElementById("DashCurrentBar").style.height = fuelPercent.ToString() + "%";
-            Window.Browser.getElementById("DashMaxLine").setAttribute("value", Math.Round(maximum, 1), 1);
-            Window.Browser.getElementById("DashMaxLine").style.height = "265px";
-            Window.Browser.getElementById("DashLowLine").setAttribute("value", Math.Round(lowThreshold, 1), 1);
-            Window.Browser.getElementById("DashLowLine").style.height = ((265f / maximum) * lowThreshold).ToString() + "px";
-            Window.Browser.getElementById("DashEmptyLine").setAttribute("value", Math.Round(emptyThreshold, 1), 1);
-            Window.Browser.getElementById("DashEmptyLine").style.height = ((265f / maximum) * emptyThreshold).ToString() + "px";
-            Window.Browser.getElementById("DashStatus").innerHTML = liveData.Kg <= emptyThreshold
+            Window.Document.getElementById("DashWeight").innerHTML = string.Format("{0:0.0}", GetWeight(liveData.Kg, Config.ShowAsKg));
+            Window.Document.getElementById("DashFluid").innerHTML = string.Format("{0:0.0}", liveData.Kg / liveData.Density);
+            Window.Document.getElementById("DashTemp").innerHTML = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
+            Window.Document.getElementById("DashCurrentBar").setAttribute("value", Math.Round(liveData.Full, 0).ToString() + "%", 1);
+            Window.Document.getElementById("DashCurrentBar").style.height = fuelPercent.ToString() + "%";
+            Window.Document.getElementById("DashMaxLine").setAttribute("value", Math.Round(maximum, 1), 1);
+            Window.Document.getElementById("DashMaxLine").style.height = "265px";
+            Window.Document.getElementById("DashLowLine").setAttribute("value", Math.Round(lowThreshold, 1), 1);
+            Window.Document.getElementById("DashLowLine").style.height = ((265f / maximum) * lowThreshold).ToString() + "px";
+            Window.Document.getElementById("DashEmptyLine").setAttribute("value", Math.Round(emptyThreshold, 1), 1);
+            Window.Document.getElementById("DashEmptyLine").style.height = ((265f / maximum) * emptyThreshold).ToString() + "px";
+            Window.Document.getElementById("DashStatus").innerHTML = liveData.Kg <= emptyThreshold
                 ? "EMPTY"
                 : liveData.Kg <= lowThreshold
                     ? "LOW"
                     : "OK";
-            Window.Browser.getElementById("DashStatus").style.backgroundColor = liveData.Kg <= emptyThreshold
+            Window.Document.getElementById("DashStatus").style.backgroundColor = liveData.Kg <= emptyThreshold
                 ? "rgb(150, 0, 0)"
                 : liveData.Kg <= lowThreshold
                     ? "rgb(150, 150, 0)"
                     : "rgb(0, 100, 0)";
             for (int i = 0; i < 3; i++)
             {
-                Window.Browser.getElementById($"DashCar{i + 1}").style.backgroundColor = liveData.Kg / liveData.Density <= Config.Drivers[i].Capacity
+                Window.Document.getElementById($"DashCar{i + 1}").style.backgroundColor = liveData.Kg / liveData.Density <= Config.Drivers[i].Capacity
                     ? "rgb(150, 0, 0)"
                     : "rgb(0, 100, 0)";
-                Window.Browser.getElementById($"DashCar{i + 1}").innerHTML = Config.Drivers[i].Number.ToString();
+                Window.Document.getElementById($"DashCar{i + 1}").innerHTML = Config.Drivers[i].Number.ToString();
             }
-            Window.Browser.getElementById("DashEvent").innerHTML = WebUtility.HtmlEncode(EventsDatabase.Event[Config.EventId].Name);
-            Window.Browser.getElementById("DashSession").innerHTML = WebUtility.HtmlEncode(Config.Session);
+            Window.Document.getElementById("DashEvent").innerHTML = WebUtility.HtmlEncode(EventsDatabase.Event[Config.EventId].Name);
+            Window.Document.getElementById("DashSession").innerHTML = WebUtility.HtmlEncode(Config.Session);
 
-            Window.Browser.getElementById("WeightBar").style.height = fuelPercent.ToString() + "%";
-            ((IHTMLInputElement)Window.Browser.getElementById("WeightCurrent")).value = string.Format("{0:0.0}", GetWeight(liveData.Kg, Config.ShowAsKg));
-            ((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent1")).value = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
-            ((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent2")).value = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
-            ((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureCurrent")).value = string.Format("{0:0.0}", GetTemperature(liveData.Ambient, Config.ShowAsC));
-            ((IHTMLInputElement)Window.Browser.getElementById("FuelDensityCurrent")).value = string.Format("{0:0.0}", liveData.Density * 1000);
-            if (((IHTMLInputElement)Window.Browser.getElementById("WeightActual")).value == "0.0")
+            Window.Document.getElementById("WeightBar").style.height = fuelPercent.ToString() + "%";
+            ((IHTMLInputElement)Window.Document.getElementById("WeightCurrent")).value = string.Format("{0:0.0}", GetWeight(liveData.Kg, Config.ShowAsKg));
+            ((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent1")).value = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
+            ((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent2")).value = string.Format("{0:0.0}", GetTemperature(liveData.Fuel, Config.ShowAsC));
+            ((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureCurrent")).value = string.Format("{0:0.0}", GetTemperature(liveData.Ambient, Config.ShowAsC));
+            ((IHTMLInputElement)Window.Document.getElementById("FuelDensityCurrent")).value = string.Format("{0:0.0}", liveData.Density * 1000);
+            if (((IHTMLInputElement)Window.Document.getElementById("WeightActual")).value == "0.0")
             {
-                ((IHTMLInputElement)Window.Browser.getElementById("WeightActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("WeightCurrent")).value;
+                ((IHTMLInputElement)Window.Document.getElementById("WeightActual")).value = ((IHTMLInputElement)Window.Document.getElementById("WeightCurrent")).value;
             }
-            if (((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureActual")).value == "0.0")
+            if (((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureActual")).value == "0.0")
             {
-                ((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent1")).value;
+                ((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureActual")).value = ((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent1")).value;
             }
-            if (((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureActual")).value == "0.0")
+            if (((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureActual")).value == "0.0")
             {
-                ((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureCurrent")).value;
+                ((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureActual")).value = ((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureCurrent")).value;
             }
-            ((IHTMLInputElement)Window.Browser.getElementById("VoltageCurrent")).value = string.Format("{0:0.0}", liveData.Voltage);
-            if (((IHTMLInputElement)Window.Browser.getElementById("VoltageActual")).value == "0.0")
+            ((IHTMLInputElement)Window.Document.getElementById("VoltageCurrent")).value = string.Format("{0:0.0}", liveData.Voltage);
+            if (((IHTMLInputElement)Window.Document.getElementById("VoltageActual")).value == "0.0")
             {
-                ((IHTMLInputElement)Window.Browser.getElementById("VoltageActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("VoltageCurrent")).value;
+                ((IHTMLInputElement)Window.Document.getElementById("VoltageActual")).value = ((IHTMLInputElement)Window.Document.getElementById("VoltageCurrent")).value;
             }
             Browser.InvokeScript("FuelGraph_SetCurrent");
         }
 
         private void SetBrowserFields()
         {
-            if (Window == null || !Window.IsVisible || Window.Browser == null)
+            if (Window == null || !Window.IsVisible || Window.Document == null)
                 return;
 
             int index = 0;

@@ -259,26 +259,26 @@ namespace Norvavan.Devices.FuelRigServer
 			float dashEmptyKg = (Config.Settings.Empty - Config.Settings.Zerotare) / Config.Settings.Divisor;
 			try
 			{
-				Window.Browser.getElementById("DashWeight").innerHTML = $"{GetWeight(LiveData.Kg, Config.ShowAsKg):0.0}";
-				Window.Browser.getElementById("DashFluid").innerHTML = $"{LiveData.Kg / LiveData.Density:0.0}";
-				Window.Browser.getElementById("DashTemp").innerHTML = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
-				Window.Browser.getElementById("DashCurrentBar").setAttribute("value", Math.Round(LiveData.Full).ToString()+"%");
-				Window.Browser.getElementById("DashCurrentBar").style.height = val.ToString() + "%";
-				Window.Browser.getElementById("DashMaxLine").setAttribute("value", Math.Round(dashMaxKg, 1));
-				Window.Browser.getElementById("DashMaxLine").style.height = "265px";
-				Window.Browser.getElementById("DashLowLine").setAttribute("value", Math.Round(dashLowKg, 1));
-				Window.Browser.getElementById("DashLowLine").style.height = (265f / dashMaxKg * dashLowKg).ToString() + "px";
-				Window.Browser.getElementById("DashEmptyLine").setAttribute("value", Math.Round(dashEmptyKg, 1));
-				Window.Browser.getElementById("DashEmptyLine").style.height = (265f / dashMaxKg * dashEmptyKg).ToString() + "px";
-				Window.Browser.getElementById("DashStatus").innerHTML = ((LiveData.Kg <= dashEmptyKg) ? "EMPTY" : ((LiveData.Kg <= dashLowKg) ? "LOW" : "OK"));
-				Window.Browser.getElementById("DashStatus").style.backgroundColor = ((LiveData.Kg <= dashEmptyKg) ? "rgb(150, 0, 0)" : ((LiveData.Kg <= dashLowKg) ? "rgb(150, 150, 0)" : "rgb(0, 100, 0)"));
+				Window.Document.getElementById("DashWeight").innerHTML = $"{GetWeight(LiveData.Kg, Config.ShowAsKg):0.0}";
+				Window.Document.getElementById("DashFluid").innerHTML = $"{LiveData.Kg / LiveData.Density:0.0}";
+				Window.Document.getElementById("DashTemp").innerHTML = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
+				Window.Document.getElementById("DashCurrentBar").setAttribute("value", Math.Round(LiveData.Full).ToString()+"%");
+				Window.Document.getElementById("DashCurrentBar").style.height = val.ToString() + "%";
+				Window.Document.getElementById("DashMaxLine").setAttribute("value", Math.Round(dashMaxKg, 1));
+				Window.Document.getElementById("DashMaxLine").style.height = "265px";
+				Window.Document.getElementById("DashLowLine").setAttribute("value", Math.Round(dashLowKg, 1));
+				Window.Document.getElementById("DashLowLine").style.height = (265f / dashMaxKg * dashLowKg).ToString() + "px";
+				Window.Document.getElementById("DashEmptyLine").setAttribute("value", Math.Round(dashEmptyKg, 1));
+				Window.Document.getElementById("DashEmptyLine").style.height = (265f / dashMaxKg * dashEmptyKg).ToString() + "px";
+				Window.Document.getElementById("DashStatus").innerHTML = ((LiveData.Kg <= dashEmptyKg) ? "EMPTY" : ((LiveData.Kg <= dashLowKg) ? "LOW" : "OK"));
+				Window.Document.getElementById("DashStatus").style.backgroundColor = ((LiveData.Kg <= dashEmptyKg) ? "rgb(150, 0, 0)" : ((LiveData.Kg <= dashLowKg) ? "rgb(150, 150, 0)" : "rgb(0, 100, 0)"));
 				for (int i = 0; i < 3; i++)
 				{
-					Window.Browser.getElementById($"DashCar{i + 1}").style.backgroundColor = (LiveData.Kg / LiveData.Density <= Config.Drivers[i].Capacity) ? "rgb(150, 0, 0)" : "rgb(0, 100, 0)";
-					Window.Browser.getElementById($"DashCar{i + 1}").innerHTML = Config.Drivers[i].Number.ToString();
+					Window.Document.getElementById($"DashCar{i + 1}").style.backgroundColor = (LiveData.Kg / LiveData.Density <= Config.Drivers[i].Capacity) ? "rgb(150, 0, 0)" : "rgb(0, 100, 0)";
+					Window.Document.getElementById($"DashCar{i + 1}").innerHTML = Config.Drivers[i].Number.ToString();
 				}
-				Window.Browser.getElementById("DashSession").innerHTML = WebUtility.HtmlEncode(Config.Session);
-				Window.Browser.getElementById("DashEvent").innerHTML = WebUtility.HtmlEncode(Config.Event);
+				Window.Document.getElementById("DashSession").innerHTML = WebUtility.HtmlEncode(Config.Session);
+				Window.Document.getElementById("DashEvent").innerHTML = WebUtility.HtmlEncode(Config.Event);
 				float flowrate = (float)Math.Round(((Config.Alps == 0f) ? Config.Elps : Config.Alps), 3);
 				string statusColour = "green";
 				float progress = 100f / (float)LiveData.FillTime * (float)LiveData.FillingTime;
@@ -291,19 +291,19 @@ namespace Norvavan.Devices.FuelRigServer
 				float localKgs = localLitres * LiveData.Density;
 				float requestedLitres = LiveData.FillTime * flowrate;
 				float requestedKgs = requestedLitres * LiveData.Density;
-				Window.Browser.getElementById("Dash_Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
-				Window.Browser.getElementById("Dash_Request_Driver").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Name);
-				Window.Browser.getElementById("Dash_Request_Team").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Team);
-				Window.Browser.getElementById("Dash_Request_ProgressBar").style.width = $"{progress}%";
-				Window.Browser.getElementById("Dash_Request_ProgressBar").style.backgroundColor = statusColour;
-				Window.Browser.getElementById("Dash_Request_Milliseconds").innerHTML = $"{LiveData.FillingTime:0.0}";
-				Window.Browser.getElementById("Dash_Request_Time").innerHTML = $"{LiveData.FillTime:0.0}";
-				Window.Browser.getElementById("Dash_Request_CurrentKgs").innerHTML = $"{localKgs:0.0}";
-				Window.Browser.getElementById("Dash_Request_CurrentLbs").innerHTML = $"{Helper.Kgs2Lbs(localKgs):0.0}";
-				Window.Browser.getElementById("Dash_Request_CurrentLtrs").innerHTML = $"{localLitres:0.0}";
-				Window.Browser.getElementById("Dash_Request_RequestedKgs").innerHTML = $"{requestedKgs:0.0}";
-				Window.Browser.getElementById("Dash_Request_RequestedLbs").innerHTML = $"{Helper.Kgs2Lbs(requestedKgs):0.0}";
-				Window.Browser.getElementById("Dash_Request_RequestedLtrs").innerHTML = $"{requestedLitres:0.0}";
+				Window.Document.getElementById("Dash_Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
+				Window.Document.getElementById("Dash_Request_Driver").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Name);
+				Window.Document.getElementById("Dash_Request_Team").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Team);
+				Window.Document.getElementById("Dash_Request_ProgressBar").style.width = $"{progress}%";
+				Window.Document.getElementById("Dash_Request_ProgressBar").style.backgroundColor = statusColour;
+				Window.Document.getElementById("Dash_Request_Milliseconds").innerHTML = $"{LiveData.FillingTime:0.0}";
+				Window.Document.getElementById("Dash_Request_Time").innerHTML = $"{LiveData.FillTime:0.0}";
+				Window.Document.getElementById("Dash_Request_CurrentKgs").innerHTML = $"{localKgs:0.0}";
+				Window.Document.getElementById("Dash_Request_CurrentLbs").innerHTML = $"{Helper.Kgs2Lbs(localKgs):0.0}";
+				Window.Document.getElementById("Dash_Request_CurrentLtrs").innerHTML = $"{localLitres:0.0}";
+				Window.Document.getElementById("Dash_Request_RequestedKgs").innerHTML = $"{requestedKgs:0.0}";
+				Window.Document.getElementById("Dash_Request_RequestedLbs").innerHTML = $"{Helper.Kgs2Lbs(requestedKgs):0.0}";
+				Window.Document.getElementById("Dash_Request_RequestedLtrs").innerHTML = $"{requestedLitres:0.0}";
 				float deadman = 100f / (Config.Settings.DeadmanMax - Config.Settings.DeadmanMin) * ((float)LiveData.Deadman - Config.Settings.DeadmanMin);
 				if (deadman < 0f)
 				{
@@ -313,9 +313,9 @@ namespace Norvavan.Devices.FuelRigServer
 				{
 					deadman = 100f;
 				}
-				Window.Browser.getElementById("Dash_Request_Deadman_Bar").style.width = $"{deadman}%";
-				Window.Browser.getElementById("Dash_Request_Deadman_Text").innerHTML = $"Deadman: {deadman:0}%";
-				Window.Browser.getElementById("DashLastTransaction").style.display = ((!LastTransaction.HasValue) ? "none" : "block");
+				Window.Document.getElementById("Dash_Request_Deadman_Bar").style.width = $"{deadman}%";
+				Window.Document.getElementById("Dash_Request_Deadman_Text").innerHTML = $"Deadman: {deadman:0}%";
+				Window.Document.getElementById("DashLastTransaction").style.display = ((!LastTransaction.HasValue) ? "none" : "block");
 				if (LastTransaction.HasValue && !LastTransactionDrawn)
 				{
 					if (LastTransaction.Value.Year > 1900)
@@ -323,12 +323,12 @@ namespace Norvavan.Devices.FuelRigServer
 						DateTime date = new DateTime(LastTransaction.Value.Year, LastTransaction.Value.Month + 1, LastTransaction.Value.Day, LastTransaction.Value.Hour, LastTransaction.Value.Minute, LastTransaction.Value.Second);
 						float delivered = GetWeight(LastTransaction.Value.StartWeight - LastTransaction.Value.EndWeight, Config.ShowAsKg);
 						float deliveredLtrs = (LastTransaction.Value.StartWeight - LastTransaction.Value.EndWeight) / (LastTransaction.Value.Density / 1000f);
-						Window.Browser.getElementById("DashLTDateTime").innerHTML = date.ToShortDateString() + " " + date.ToShortTimeString();
-						Window.Browser.getElementById("DashLTCar").innerHTML = LastTransaction.Value.Number.ToString();
-						Window.Browser.getElementById("DashLTDriver").innerHTML = WebUtility.HtmlEncode(LastTransaction.Value.Name);
-						Window.Browser.getElementById("DashLTRequested").innerHTML = $"{LastTransaction.Value.RequestTime:0.0}";
-						Window.Browser.getElementById("DashLTActual").innerHTML = $"{LastTransaction.Value.TimeTaken:0.0}";
-						Window.Browser.getElementById("DashLTDelivered").innerHTML = $"{delivered:0.0}{((Config.ShowAsKg) ? "kgs" : "lbs")} / {deliveredLtrs:0.0}ltrs";
+						Window.Document.getElementById("DashLTDateTime").innerHTML = date.ToShortDateString() + " " + date.ToShortTimeString();
+						Window.Document.getElementById("DashLTCar").innerHTML = LastTransaction.Value.Number.ToString();
+						Window.Document.getElementById("DashLTDriver").innerHTML = WebUtility.HtmlEncode(LastTransaction.Value.Name);
+						Window.Document.getElementById("DashLTRequested").innerHTML = $"{LastTransaction.Value.RequestTime:0.0}";
+						Window.Document.getElementById("DashLTActual").innerHTML = $"{LastTransaction.Value.TimeTaken:0.0}";
+						Window.Document.getElementById("DashLTDelivered").innerHTML = $"{delivered:0.0}{((Config.ShowAsKg) ? "kgs" : "lbs")} / {deliveredLtrs:0.0}ltrs";
 						(HttpStatusCode, byte[]) tuple = Helper.HttpGet("http://" + IpAddress + "/TELEMETRY_" + LastTransaction.Value.TelemetryId);
 						HttpStatusCode key = tuple.Item1;
 						byte[] array = tuple.Item2;
@@ -352,8 +352,8 @@ namespace Norvavan.Devices.FuelRigServer
 									float y = 140f - 1.4f * result;
 									points.Add($"{x2},{y}");
 								}
-								Window.Browser.getElementById("DashAvgDeadman").setAttribute("value", string.Format("{0:0}%", LastTransaction.Value.DeadmanPercent));
-								Window.Browser.getElementById("DashAvgDeadman").style.height = (1.4f * LastTransaction.Value.DeadmanPercent).ToString() + "px";
+								Window.Document.getElementById("DashAvgDeadman").setAttribute("value", string.Format("{0:0}%", LastTransaction.Value.DeadmanPercent));
+								Window.Document.getElementById("DashAvgDeadman").style.height = (1.4f * LastTransaction.Value.DeadmanPercent).ToString() + "px";
 								Browser.InvokeScript("SetPolyline", "DashDeadmanPolyline", string.Join(" ", points));
 							}
 							string flowrateLine = lines.FirstOrDefault((string x) => x.StartsWith("Flow Rate 10ms"));
@@ -385,51 +385,51 @@ namespace Norvavan.Devices.FuelRigServer
 									points2.Add($"{x3},{y2}");
 								}
 								double max = Math.Round(flowrateValues.Max(), 3);
-								Window.Browser.getElementById("DashMaxLps").setAttribute("value", max.ToString() + "max");
-								Window.Browser.getElementById("DashMaxLps").style.height = (140.0 / yScale * max).ToString()+"px";
+								Window.Document.getElementById("DashMaxLps").setAttribute("value", max.ToString() + "max");
+								Window.Document.getElementById("DashMaxLps").style.height = (140.0 / yScale * max).ToString()+"px";
 								double avg = Math.Round(LastTransaction.Value.Ltrs / LastTransaction.Value.TimeTaken, 3);
-								Window.Browser.getElementById("DashAvgLps").setAttribute("value", avg.ToString() + "avg");
-								Window.Browser.getElementById("DashAvgLps").style.height = (140.0 / yScale * avg).ToString() + "px";
+								Window.Document.getElementById("DashAvgLps").setAttribute("value", avg.ToString() + "avg");
+								Window.Document.getElementById("DashAvgLps").style.height = (140.0 / yScale * avg).ToString() + "px";
 								Browser.InvokeScript("SetPolyline", "DashFlowratePolyline", string.Join(" ", points2));
 							}
 						}
 					}
 					LastTransactionDrawn = true;
 				}
-				Window.Browser.getElementById("Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
-				Window.Browser.getElementById("Request_Driver").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Name);
-				Window.Browser.getElementById("Request_Team").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Team);
-				Window.Browser.getElementById("Request_ProgressBar").style.width = $"{progress}%";
-				Window.Browser.getElementById("Request_ProgressBar").style.backgroundColor = statusColour;
-				Window.Browser.getElementById("Request_Milliseconds").innerHTML = $"{LiveData.FillingTime:0.0}";
-				Window.Browser.getElementById("Request_Time").innerHTML = $"{LiveData.FillTime:0.0}";
-				Window.Browser.getElementById("Request_CurrentKgs").innerHTML = $"{localKgs:0.0}";
-				Window.Browser.getElementById("Request_CurrentLbs").innerHTML = $"{Helper.Kgs2Lbs(localKgs):0.0}";
-				Window.Browser.getElementById("Request_CurrentLtrs").innerHTML = $"{localLitres:0.0}";
-				Window.Browser.getElementById("Request_RequestedKgs").innerHTML = $"{requestedKgs:0.0}";
-				Window.Browser.getElementById("Request_RequestedLbs").innerHTML = $"{Helper.Kgs2Lbs(requestedKgs):0.0}";
-				Window.Browser.getElementById("Request_RequestedLtrs").innerHTML = $"{requestedLitres:0.0}";
-				Window.Browser.getElementById("Request_Deadman_Bar").style.width = $"{deadman}%";
-				Window.Browser.getElementById("Request_Deadman_Text").innerHTML = $"Deadman: {deadman:0}%";
-				Window.Browser.getElementById("WeightBar").style.height = val.ToString() + "%";
-				((IHTMLInputElement)Window.Browser.getElementById("EstimateFuelTemperature")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
-				((IHTMLInputElement)Window.Browser.getElementById("WeightCurrent")).value = $"{GetWeight(LiveData.Kg, Config.ShowAsKg):0.0}";
-				((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent1")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
-				((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent2")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
-				((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureCurrent")).value = $"{GetTemperature(LiveData.Ambient, Config.ShowAsC):0.0}";
-				((IHTMLInputElement)Window.Browser.getElementById("DeadmanCurrent")).value = LiveData.Deadman.ToString();
-				((IHTMLInputElement)Window.Browser.getElementById("FuelDensityCurrent")).value = (LiveData.Density * 1000f).ToString("F1");
-				if (((IHTMLInputElement)Window.Browser.getElementById("WeightActual")).value == "0.0")
+				Window.Document.getElementById("Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
+				Window.Document.getElementById("Request_Driver").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Name);
+				Window.Document.getElementById("Request_Team").innerHTML = WebUtility.HtmlEncode(Config.Drivers[LiveData.DriverIndex].Team);
+				Window.Document.getElementById("Request_ProgressBar").style.width = $"{progress}%";
+				Window.Document.getElementById("Request_ProgressBar").style.backgroundColor = statusColour;
+				Window.Document.getElementById("Request_Milliseconds").innerHTML = $"{LiveData.FillingTime:0.0}";
+				Window.Document.getElementById("Request_Time").innerHTML = $"{LiveData.FillTime:0.0}";
+				Window.Document.getElementById("Request_CurrentKgs").innerHTML = $"{localKgs:0.0}";
+				Window.Document.getElementById("Request_CurrentLbs").innerHTML = $"{Helper.Kgs2Lbs(localKgs):0.0}";
+				Window.Document.getElementById("Request_CurrentLtrs").innerHTML = $"{localLitres:0.0}";
+				Window.Document.getElementById("Request_RequestedKgs").innerHTML = $"{requestedKgs:0.0}";
+				Window.Document.getElementById("Request_RequestedLbs").innerHTML = $"{Helper.Kgs2Lbs(requestedKgs):0.0}";
+				Window.Document.getElementById("Request_RequestedLtrs").innerHTML = $"{requestedLitres:0.0}";
+				Window.Document.getElementById("Request_Deadman_Bar").style.width = $"{deadman}%";
+				Window.Document.getElementById("Request_Deadman_Text").innerHTML = $"Deadman: {deadman:0}%";
+				Window.Document.getElementById("WeightBar").style.height = val.ToString() + "%";
+				((IHTMLInputElement)Window.Document.getElementById("EstimateFuelTemperature")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
+				((IHTMLInputElement)Window.Document.getElementById("WeightCurrent")).value = $"{GetWeight(LiveData.Kg, Config.ShowAsKg):0.0}";
+				((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent1")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
+				((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent2")).value = $"{GetTemperature(LiveData.Fuel, Config.ShowAsC):0.0}";
+				((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureCurrent")).value = $"{GetTemperature(LiveData.Ambient, Config.ShowAsC):0.0}";
+				((IHTMLInputElement)Window.Document.getElementById("DeadmanCurrent")).value = LiveData.Deadman.ToString();
+				((IHTMLInputElement)Window.Document.getElementById("FuelDensityCurrent")).value = (LiveData.Density * 1000f).ToString("F1");
+				if (((IHTMLInputElement)Window.Document.getElementById("WeightActual")).value == "0.0")
 				{
-					((IHTMLInputElement)Window.Browser.getElementById("WeightActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("WeightCurrent")).value;
+					((IHTMLInputElement)Window.Document.getElementById("WeightActual")).value = ((IHTMLInputElement)Window.Document.getElementById("WeightCurrent")).value;
 				}
-				if (((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureActual")).value == "0.0")
+				if (((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureActual")).value == "0.0")
 				{
-					((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("FuelTemperatureCurrent1")).value;
+					((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureActual")).value = ((IHTMLInputElement)Window.Document.getElementById("FuelTemperatureCurrent1")).value;
 				}
-				if (((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureActual")).value == "0.0")
+				if (((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureActual")).value == "0.0")
 				{
-					((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("AmbientTemperatureCurrent")).value;
+					((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureActual")).value = ((IHTMLInputElement)Window.Document.getElementById("AmbientTemperatureCurrent")).value;
 				}
 				Browser.InvokeScript("SetDensity", GetTemperature(LiveData.Fuel, Config.ShowAsC), LiveData.Density);
 			}

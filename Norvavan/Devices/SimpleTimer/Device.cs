@@ -253,8 +253,8 @@ namespace Norvavan.Devices.SimpleTimer
 
         private void SetLiveDataFields()
         {
-            Window.Browser.getElementById("DashSession").innerText = Config.Session;
-            Window.Browser.getElementById("DashEvent").innerText = Config.Event;
+            Window.Document.getElementById("DashSession").innerText = Config.Session;
+            Window.Document.getElementById("DashEvent").innerText = Config.Event;
             var alps = Config.Alps;
             var progressbarColour = "green";
             var progress = 100f / LiveData.FillTime * LiveData.FillingTime;
@@ -270,58 +270,58 @@ namespace Norvavan.Devices.SimpleTimer
             var requestedLtrs = LiveData.FillTime * alps;
             var requestedKgs = requestedLtrs * LiveData.Density;
 
-            Window.Browser.getElementById("Dash_Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
-            Window.Browser.getElementById("Dash_Request_Driver").innerText = Config.Drivers[LiveData.DriverIndex].Name;
-            Window.Browser.getElementById("Dash_Request_Team").innerText = Config.Drivers[LiveData.DriverIndex].Team;
-            Window.Browser.getElementById("Dash_Request_ProgressBar").style.width = string.Format(@"{0}%", progress);
-            Window.Browser.getElementById("Dash_Request_ProgressBar").style.backgroundColor = progressbarColour;
-            Window.Browser.getElementById("Dash_Request_Milliseconds").innerHTML = string.Format(@"{0:0.0}", LiveData.FillingTime);
-            Window.Browser.getElementById("Dash_Request_Time").innerHTML = string.Format(@"{0:0.0}", LiveData.FillTime);
-            Window.Browser.getElementById("Dash_Request_CurrentKgs").innerHTML = string.Format(@"{0:0.0}", currentKgs);
-            Window.Browser.getElementById("Dash_Request_CurrentLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(currentKgs));
-            Window.Browser.getElementById("Dash_Request_CurrentLtrs").innerHTML = string.Format(@"{0:0.0}", currentLtrs);
-            Window.Browser.getElementById("Dash_Request_RequestedKgs").innerHTML = string.Format(@"{0:0.0}", requestedKgs);
-            Window.Browser.getElementById("Dash_Request_RequestedLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(requestedKgs));
-            Window.Browser.getElementById("Dash_Request_RequestedLtrs").innerHTML = string.Format(@"{0:0.0}", requestedLtrs);
+            Window.Document.getElementById("Dash_Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
+            Window.Document.getElementById("Dash_Request_Driver").innerText = Config.Drivers[LiveData.DriverIndex].Name;
+            Window.Document.getElementById("Dash_Request_Team").innerText = Config.Drivers[LiveData.DriverIndex].Team;
+            Window.Document.getElementById("Dash_Request_ProgressBar").style.width = string.Format(@"{0}%", progress);
+            Window.Document.getElementById("Dash_Request_ProgressBar").style.backgroundColor = progressbarColour;
+            Window.Document.getElementById("Dash_Request_Milliseconds").innerHTML = string.Format(@"{0:0.0}", LiveData.FillingTime);
+            Window.Document.getElementById("Dash_Request_Time").innerHTML = string.Format(@"{0:0.0}", LiveData.FillTime);
+            Window.Document.getElementById("Dash_Request_CurrentKgs").innerHTML = string.Format(@"{0:0.0}", currentKgs);
+            Window.Document.getElementById("Dash_Request_CurrentLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(currentKgs));
+            Window.Document.getElementById("Dash_Request_CurrentLtrs").innerHTML = string.Format(@"{0:0.0}", currentLtrs);
+            Window.Document.getElementById("Dash_Request_RequestedKgs").innerHTML = string.Format(@"{0:0.0}", requestedKgs);
+            Window.Document.getElementById("Dash_Request_RequestedLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(requestedKgs));
+            Window.Document.getElementById("Dash_Request_RequestedLtrs").innerHTML = string.Format(@"{0:0.0}", requestedLtrs);
 
-            Window.Browser.getElementById("DashLastTransaction").style.display = LastTransaction == null ? "none" : "block";
+            Window.Document.getElementById("DashLastTransaction").style.display = LastTransaction == null ? "none" : "block";
             if (LastTransaction != null && !LastTransactionDrawn && LastTransaction.Value.Year >= 1900)
             {
                 var date = new DateTime(LastTransaction.Value.Year, LastTransaction.Value.Month + 1, LastTransaction.Value.Day, LastTransaction.Value.Hour, LastTransaction.Value.Minute, LastTransaction.Value.Second);
                 var delivered = $"{GetWeight(LastTransaction.Value.StartWeight - LastTransaction.Value.EndWeight, Config.ShowAsKg):0.0}";
                 var deliveredLtrs = $"{(LastTransaction.Value.StartWeight - LastTransaction.Value.EndWeight) / LastTransaction.Value.Density:0.0}";
-                Window.Browser.getElementById("DashLTDateTime").innerHTML = $@"{date.ToShortDateString()} {date.ToShortTimeString()}";
-                Window.Browser.getElementById("DashLTCar").innerHTML = LastTransaction.Value.Number.ToString();
-                Window.Browser.getElementById("DashLTDriver").innerText = LastTransaction.Value.Name;
-                Window.Browser.getElementById("DashLTRequested").innerHTML = $"{LastTransaction.Value.RequestTime:0.0}";
-                Window.Browser.getElementById("DashLTActual").innerHTML = $"{LastTransaction.Value.TimeTaken:0.0}";
-                Window.Browser.getElementById("DashLTDelivered").innerHTML = $"{delivered}{(Config.ShowAsKg ? "kgs" : "lbs")} / {deliveredLtrs}ltrs";
+                Window.Document.getElementById("DashLTDateTime").innerHTML = $@"{date.ToShortDateString()} {date.ToShortTimeString()}";
+                Window.Document.getElementById("DashLTCar").innerHTML = LastTransaction.Value.Number.ToString();
+                Window.Document.getElementById("DashLTDriver").innerText = LastTransaction.Value.Name;
+                Window.Document.getElementById("DashLTRequested").innerHTML = $"{LastTransaction.Value.RequestTime:0.0}";
+                Window.Document.getElementById("DashLTActual").innerHTML = $"{LastTransaction.Value.TimeTaken:0.0}";
+                Window.Document.getElementById("DashLTDelivered").innerHTML = $"{delivered}{(Config.ShowAsKg ? "kgs" : "lbs")} / {deliveredLtrs}ltrs";
                 LastTransactionDrawn = true;
             }
 
-            Window.Browser.getElementById("Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
-            Window.Browser.getElementById("Request_Driver").innerText = Config.Drivers[LiveData.DriverIndex].Name;
-            Window.Browser.getElementById("Request_Team").innerText = Config.Drivers[LiveData.DriverIndex].Team;
-            Window.Browser.getElementById("Request_ProgressBar").style.width = string.Format(@"{0}%", progress);
-            Window.Browser.getElementById("Request_ProgressBar").style.backgroundColor = progressbarColour;
-            Window.Browser.getElementById("Request_Milliseconds").innerHTML = string.Format(@"{0:0.0}", LiveData.FillingTime);
-            Window.Browser.getElementById("Request_Time").innerHTML = string.Format(@"{0:0.0}", LiveData.FillTime);
-            Window.Browser.getElementById("Request_CurrentKgs").innerHTML = string.Format(@"{0:0.0}", currentKgs);
-            Window.Browser.getElementById("Request_CurrentLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(currentKgs));
-            Window.Browser.getElementById("Request_CurrentLtrs").innerHTML = string.Format(@"{0:0.0}", currentLtrs);
-            Window.Browser.getElementById("Request_RequestedKgs").innerHTML = string.Format(@"{0:0.0}", requestedKgs);
-            Window.Browser.getElementById("Request_RequestedLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(requestedKgs));
-            Window.Browser.getElementById("Request_RequestedLtrs").innerHTML = string.Format(@"{0:0.0}", requestedLtrs);
+            Window.Document.getElementById("Request_CarNumber").innerHTML = Config.Drivers[LiveData.DriverIndex].Number.ToString();
+            Window.Document.getElementById("Request_Driver").innerText = Config.Drivers[LiveData.DriverIndex].Name;
+            Window.Document.getElementById("Request_Team").innerText = Config.Drivers[LiveData.DriverIndex].Team;
+            Window.Document.getElementById("Request_ProgressBar").style.width = string.Format(@"{0}%", progress);
+            Window.Document.getElementById("Request_ProgressBar").style.backgroundColor = progressbarColour;
+            Window.Document.getElementById("Request_Milliseconds").innerHTML = string.Format(@"{0:0.0}", LiveData.FillingTime);
+            Window.Document.getElementById("Request_Time").innerHTML = string.Format(@"{0:0.0}", LiveData.FillTime);
+            Window.Document.getElementById("Request_CurrentKgs").innerHTML = string.Format(@"{0:0.0}", currentKgs);
+            Window.Document.getElementById("Request_CurrentLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(currentKgs));
+            Window.Document.getElementById("Request_CurrentLtrs").innerHTML = string.Format(@"{0:0.0}", currentLtrs);
+            Window.Document.getElementById("Request_RequestedKgs").innerHTML = string.Format(@"{0:0.0}", requestedKgs);
+            Window.Document.getElementById("Request_RequestedLbs").innerHTML = string.Format(@"{0:0.0}", Helper.Kgs2Lbs(requestedKgs));
+            Window.Document.getElementById("Request_RequestedLtrs").innerHTML = string.Format(@"{0:0.0}", requestedLtrs);
 
-            ((IHTMLInputElement)Window.Browser.getElementById("EstimateFuelTemperature")).value = string.Format(@"{0:0.0}", GetTemperature(Config.FuelTemperature, Config.ShowAsC));
-            ((IHTMLInputElement)Window.Browser.getElementById("EstimateFuelDensity")).value = (LiveData.Density * 1000).ToString("F1");
-            ((IHTMLInputElement)Window.Browser.getElementById("FuelDensityCurrent")).value = (LiveData.Density * 1000).ToString("F1");
+            ((IHTMLInputElement)Window.Document.getElementById("EstimateFuelTemperature")).value = string.Format(@"{0:0.0}", GetTemperature(Config.FuelTemperature, Config.ShowAsC));
+            ((IHTMLInputElement)Window.Document.getElementById("EstimateFuelDensity")).value = (LiveData.Density * 1000).ToString("F1");
+            ((IHTMLInputElement)Window.Document.getElementById("FuelDensityCurrent")).value = (LiveData.Density * 1000).ToString("F1");
             Browser.InvokeScript("SetDensity", Config.FuelTemperature, LiveData.Density);
 
-            ((IHTMLInputElement)Window.Browser.getElementById("VoltageCurrent")).value = string.Format(@"{0:0.0}", LiveData.Voltage);
-            if (((IHTMLInputElement)Window.Browser.getElementById("VoltageActual")).value == "0.0")
+            ((IHTMLInputElement)Window.Document.getElementById("VoltageCurrent")).value = string.Format(@"{0:0.0}", LiveData.Voltage);
+            if (((IHTMLInputElement)Window.Document.getElementById("VoltageActual")).value == "0.0")
             {
-                ((IHTMLInputElement)Window.Browser.getElementById("VoltageActual")).value = ((IHTMLInputElement)Window.Browser.getElementById("VoltageCurrent")).value;
+                ((IHTMLInputElement)Window.Document.getElementById("VoltageActual")).value = ((IHTMLInputElement)Window.Document.getElementById("VoltageCurrent")).value;
             }
         }
 
