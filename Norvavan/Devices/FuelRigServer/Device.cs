@@ -8,6 +8,7 @@ using System.Text;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Norvavan.Devices.FuelRigServer
 {
@@ -48,32 +49,30 @@ namespace Norvavan.Devices.FuelRigServer
 		public Device(MainWindow.Device device, MainWindow main, string serialNo, string ipAddress, int version, string companyName)
 			: base(DeviceType.FuelRigServer, device, main, serialNo, ipAddress, version, companyName)
 		{
-			base.OnConfigChange += Device_OnConfigChange;
-			base.OnMessageReady += Device_OnMessageReady;
-			base.OnKeepAlive += Device_OnKeepAlive;
-			base.OnConfigWindowOpened += Device_OnConfigWindowOpened;
-			base.OnStop += Device_OnStop;
+			OnConfigChange += Device_OnConfigChange;
+			OnMessageReady += Device_OnMessageReady;
+			OnKeepAlive += Device_OnKeepAlive;
+			OnConfigWindowOpened += Device_OnConfigWindowOpened;
+			OnStop += Device_OnStop;
 			Locked = version < 32;
 		}
 
 		private void Device_OnConfigChange()
 		{
-			(HttpStatusCode, byte[]) tuple = Helper.HttpGet("http://" + this.IpAddress + "/CONFIG");
-			HttpStatusCode httpStatusCode = tuple.Item1;
-			byte[] array = tuple.Item2;
-			if (httpStatusCode == HttpStatusCode.OK)
+			var (status, data) = Helper.HttpGet("http://" + IpAddress + "/CONFIG");
+			if (status == HttpStatusCode.OK)
 			{
-				Config = Helper.ByteArrayToStructure<CONFIG>(array);
-				FuelTempOverride = Helper.ByteArrayToStructure<float>(((IEnumerable<byte>)array).Skip(568).Take(4).ToArray());
-				AmbientTempOverride = Helper.ByteArrayToStructure<float>(((IEnumerable<byte>)array).Skip(572).Take(4).ToArray());
-				base.FriendlyName = Config.DeviceName;
-				base.Theme[0] = Config.ThemeR;
-				base.Theme[1] = Config.ThemeG;
-				base.Theme[2] = Config.ThemeB;
-				MainWindow.Dispatcher.Invoke(new Action(SetBrowserFields));
+				Config = Helper.ByteArrayToStructure<CONFIG>(data);
+				FuelTempOverride = Helper.ByteArrayToStructure<float>(data.Skip(568).Take(4).ToArray());
+				AmbientTempOverride = Helper.ByteArrayToStructure<float>(data.Skip(572).Take(4).ToArray());
+				FriendlyName = Config.DeviceName;
+				Theme[0] = Config.ThemeR;
+				Theme[1] = Config.ThemeG;
+				Theme[2] = Config.ThemeB;
+				MainWindow.Dispatcher.Invoke(SetBrowserFields);
 				string pin = Microsoft.Win32.Registry.GetValue($"HKEY_CURRENT_USER\\SOFTWARE\\Velrinex Technologies\\{SerialNo}", "Pin", null)?.ToString() ?? string.Empty;
-				int[] PinCode = pin.Select((char x) => (byte)x - 48).ToArray();
-				if (!Locked && PinCode.Length == 4 && Config.PinCode != null && Config.PinCode[0] == PinCode[0] && Config.PinCode[1] == PinCode[1] && Config.PinCode[2] == PinCode[2] && Config.PinCode[3] == PinCode[3])
+				int[] savedPin = pin.Select(x => (byte)x - 48).ToArray();
+				if (!Locked && savedPin.Length == 4 && Config.PinCode != null && Config.PinCode[0] == savedPin[0] && Config.PinCode[1] == savedPin[1] && Config.PinCode[2] == savedPin[2] && Config.PinCode[3] == savedPin[3])
 				{
 					ButtonName = "Fuel";
 				}
@@ -81,30 +80,28 @@ namespace Norvavan.Devices.FuelRigServer
 				{
 					ButtonName = string.Empty;
 				}
-				MainWindow.Dispatcher.Invoke(new Action(() => MainWindow.Refresh(Device)));
+				MainWindow.Dispatcher.Invoke(() => MainWindow.Refresh(Device));
 				SetupFillSyncTimer();
 			}
 		}
 
 		private void Device_OnMessageReady()
 		{
-			(HttpStatusCode, TRANSACTION) tuple = Helper.HttpGet<TRANSACTION>("http://" + this.IpAddress + "/LASTTRANSACTION");
-			HttpStatusCode httpStatusCode = tuple.Item1;
-			TRANSACTION result = tuple.Item2;
-			if (httpStatusCode == HttpStatusCode.OK)
+			var (status, result) = Helper.HttpGet<TRANSACTION>("http://" + IpAddress + "/LASTTRANSACTION");
+			if (status == HttpStatusCode.OK)
 			{
 				string driver = $"{result.Number}, {result.Name}, {result.Team}";
 				float weight = result.StartWeight - result.EndWeight;
-				double weightLb = (double)weight * 2.204622;
+				double weightLb = weight * 2.204622;
 
 				string message = driver + $"\r\nWeight: {weight:F2}kgs / {weightLb:F2}lbs\r\n" +
 								 string.Format("Litres: {0} / {1}%\r\n", result.Ltrs.ToString("F3"), Math.Round(result.DeadmanPercent)) +
 								 $"Temperature: {Math.Round(result.Temperature, 1)}'c";
 
-				base.MainWindow.NotifyIcon.BalloonTipTitle = "Fuel transaction complete";
-				base.MainWindow.NotifyIcon.BalloonTipText = message;
-				base.MainWindow.NotifyIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Info;
-				base.MainWindow.NotifyIcon.ShowBalloonTip(1);
+				MainWindow.NotifyIcon.BalloonTipTitle = "Fuel transaction complete";
+				MainWindow.NotifyIcon.BalloonTipText = message;
+				MainWindow.NotifyIcon.BalloonTipIcon = System.Windows.Forms.ToolTipIcon.Info;
+				MainWindow.NotifyIcon.ShowBalloonTip(1);
 
 				SyncToExcel(Device.Type.SerialNo, new List<TRANSACTION> { result }, false, IpAddress);
 
@@ -116,13 +113,13 @@ namespace Norvavan.Devices.FuelRigServer
 		private void Device_OnKeepAlive(byte[] rawKeepAlive)
 		{
 			LiveData = Helper.ByteArrayToStructure<KEEPALIVE>(rawKeepAlive);
-			if ((Window?.IsVisible ?? false) && base.Browser != null)
+			if ((Window?.IsVisible ?? false) && Browser != null)
 			{
-				MainWindow.Dispatcher.Invoke(new Action(SetLiveDataFields));
+				MainWindow.Dispatcher.Invoke(SetLiveDataFields);
 			}
 			if (FillScreen != null)
 			{
-				MainWindow.Dispatcher.Invoke(new Action(SetFillScreen));
+				MainWindow.Dispatcher.Invoke(SetFillScreen);
 			}
 		}
 
@@ -132,7 +129,7 @@ namespace Norvavan.Devices.FuelRigServer
 			{
 				IHTMLDocument3 p = (IHTMLDocument3)FillScreen.Web.Document;
 				string statusColour = "green";
-				float progress = 100f / (float)LiveData.FillTime * (float)LiveData.FillingTime;
+				float progress = 100f / LiveData.FillTime * LiveData.FillingTime;
 				if (progress > 100f)
 				{
 					progress = 100f;
@@ -144,7 +141,7 @@ namespace Norvavan.Devices.FuelRigServer
 				p.getElementById("Progress_Bar").style.width = $"{progress}%";
 				p.getElementById("Progress_Bar").style.backgroundColor = statusColour;
 				p.getElementById("Progress_Text").innerHTML = $"Fill: {progress:0}%";
-				float val = 100f / (Config.Settings.DeadmanMax - Config.Settings.DeadmanMin) * ((float)LiveData.Deadman - Config.Settings.DeadmanMin);
+				float val = 100f / (Config.Settings.DeadmanMax - Config.Settings.DeadmanMin) * (LiveData.Deadman - Config.Settings.DeadmanMin);
 				if (val < 0f)
 				{
 					val = 0f;
@@ -164,8 +161,8 @@ namespace Norvavan.Devices.FuelRigServer
 		private void Device_OnConfigWindowOpened(WebBrowser browser, IHTMLDocument3 document)
 		{
 			string pin = Microsoft.Win32.Registry.GetValue($"HKEY_CURRENT_USER\\SOFTWARE\\Velrinex Technologies\\{SerialNo}", "Pin", null)?.ToString() ?? string.Empty;
-			int[] PinCode = pin.Select((char x) => (byte)x - 48).ToArray();
-			if (PinCode.Length == 4 && Config.PinCode[0] == PinCode[0] && Config.PinCode[1] == PinCode[1] && Config.PinCode[2] == PinCode[2] && Config.PinCode[3] == PinCode[3])
+			int[] savedPin = pin.Select(x => (byte)x - 48).ToArray();
+			if (savedPin.Length == 4 && Config.PinCode[0] == savedPin[0] && Config.PinCode[1] == savedPin[1] && Config.PinCode[2] == savedPin[2] && Config.PinCode[3] == savedPin[3])
 			{
 				Document.getElementById("PinArea").style.display = "none";
 				Document.getElementById("Settings").style.display = "inline";
@@ -281,7 +278,7 @@ namespace Norvavan.Devices.FuelRigServer
 				Window.Document.getElementById("DashEvent").innerHTML = WebUtility.HtmlEncode(Config.Event);
 				float flowrate = (float)Math.Round(((Config.Alps == 0f) ? Config.Elps : Config.Alps), 3);
 				string statusColour = "green";
-				float progress = 100f / (float)LiveData.FillTime * (float)LiveData.FillingTime;
+				float progress = 100f / LiveData.FillTime * LiveData.FillingTime;
 				if (progress > 100f)
 				{
 					progress = 100f;
@@ -304,7 +301,7 @@ namespace Norvavan.Devices.FuelRigServer
 				Window.Document.getElementById("Dash_Request_RequestedKgs").innerHTML = $"{requestedKgs:0.0}";
 				Window.Document.getElementById("Dash_Request_RequestedLbs").innerHTML = $"{Helper.Kgs2Lbs(requestedKgs):0.0}";
 				Window.Document.getElementById("Dash_Request_RequestedLtrs").innerHTML = $"{requestedLitres:0.0}";
-				float deadman = 100f / (Config.Settings.DeadmanMax - Config.Settings.DeadmanMin) * ((float)LiveData.Deadman - Config.Settings.DeadmanMin);
+				float deadman = 100f / (Config.Settings.DeadmanMax - Config.Settings.DeadmanMin) * (LiveData.Deadman - Config.Settings.DeadmanMin);
 				if (deadman < 0f)
 				{
 					deadman = 0f;
@@ -329,60 +326,58 @@ namespace Norvavan.Devices.FuelRigServer
 						Window.Document.getElementById("DashLTRequested").innerHTML = $"{LastTransaction.Value.RequestTime:0.0}";
 						Window.Document.getElementById("DashLTActual").innerHTML = $"{LastTransaction.Value.TimeTaken:0.0}";
 						Window.Document.getElementById("DashLTDelivered").innerHTML = $"{delivered:0.0}{((Config.ShowAsKg) ? "kgs" : "lbs")} / {deliveredLtrs:0.0}ltrs";
-						(HttpStatusCode, byte[]) tuple = Helper.HttpGet("http://" + IpAddress + "/TELEMETRY_" + LastTransaction.Value.TelemetryId);
-						HttpStatusCode key = tuple.Item1;
-						byte[] array = tuple.Item2;
-						if (key == HttpStatusCode.OK)
+						var (status, data) = Helper.HttpGet("http://" + IpAddress + "/TELEMETRY_" + LastTransaction.Value.TelemetryId);
+						if (status == HttpStatusCode.OK)
 						{
-							string blob = Encoding.UTF8.GetString(array).Replace("\r", string.Empty);
+							string blob = Encoding.UTF8.GetString(data).Replace("\r", string.Empty);
 							string[] lines = blob.Split('\n');
-							string deadmanLine = lines.FirstOrDefault((string x) => x.StartsWith("Deadman"));
+							string deadmanLine = lines.FirstOrDefault(x => x.StartsWith("Deadman"));
 							if (deadmanLine != null)
 							{
 								float maxWidth = Document.getElementById("DashAvgDeadman").offsetWidth;
 								string[] deadmanValues = deadmanLine.Split(',');
 								float numberToWrite = (deadmanValues.Length - 1 < maxWidth) ? (deadmanValues.Length - 1) : maxWidth;
-								float j = (float)(deadmanValues.Length - 1) / numberToWrite;
+								float step = (deadmanValues.Length - 1) / numberToWrite;
 								List<string> points = new List<string>();
 								for (int i = 1; i <= numberToWrite; i++)
 								{
-									int index = (int)((float)i * j);
+									int index = (int)(i * step);
 									float.TryParse(deadmanValues[index], out var result);
-									float x2 = maxWidth / numberToWrite * (float)i;
+									float x = maxWidth / numberToWrite * i;
 									float y = 140f - 1.4f * result;
-									points.Add($"{x2},{y}");
+									points.Add($"{x},{y}");
 								}
 								Window.Document.getElementById("DashAvgDeadman").setAttribute("value", string.Format("{0:0}%", LastTransaction.Value.DeadmanPercent));
 								Window.Document.getElementById("DashAvgDeadman").style.height = (1.4f * LastTransaction.Value.DeadmanPercent).ToString() + "px";
 								Browser.InvokeScript("SetPolyline", "DashDeadmanPolyline", string.Join(" ", points));
 							}
-							string flowrateLine = lines.FirstOrDefault((string x) => x.StartsWith("Flow Rate 10ms"));
+							string flowrateLine = lines.FirstOrDefault(x => x.StartsWith("Flow Rate 10ms"));
 							if (flowrateLine != null)
 							{
-								float maxWidth2 = Document.getElementById("DashAvgLps").offsetWidth;
-								float[] flowrateValues = flowrateLine.Split(',').Skip(1).Select(delegate (string x)
+								float maxWidth = Document.getElementById("DashAvgLps").offsetWidth;
+								float[] flowrateValues = flowrateLine.Split(',').Skip(1).Select(x =>
 								{
-									float.TryParse(x, out var result3);
-									return result3;
+									float.TryParse(x, out var result);
+									return result;
 								}).ToArray();
 								double yScale = Math.Ceiling(flowrateValues.Max());
 								if (yScale < 1.0)
 								{
 									yScale = 1.0;
 								}
-								if ((double)(LastTransaction.Value.Ltrs / LastTransaction.Value.TimeTaken) > yScale)
+								if (LastTransaction.Value.Ltrs / LastTransaction.Value.TimeTaken > yScale)
 								{
 									yScale = LastTransaction.Value.Ltrs / LastTransaction.Value.TimeTaken;
 								}
-								float numberToWrite2 = (flowrateValues.Length - 1 < maxWidth2) ? (flowrateValues.Length - 1) : maxWidth2;
-								float j2 = (float)(flowrateValues.Length - 1) / numberToWrite2;
-								List<string> points2 = new List<string>();
-								for (int k = 1; k <= numberToWrite2; k++)
+								float numberToWrite = (flowrateValues.Length - 1 < maxWidth) ? (flowrateValues.Length - 1) : maxWidth;
+								float step = (flowrateValues.Length - 1) / numberToWrite;
+								List<string> points = new List<string>();
+								for (int i = 1; i <= numberToWrite; i++)
 								{
-									int index2 = (int)((float)k * j2);
-									float x3 = maxWidth2 / numberToWrite2 * (float)k;
-									double y2 = 140.0 - 140.0 / yScale * flowrateValues[index2];
-									points2.Add($"{x3},{y2}");
+									int index = (int)(i * step);
+									float x = maxWidth / numberToWrite * i;
+									double y = 140.0 - 140.0 / yScale * flowrateValues[index];
+									points.Add($"{x},{y}");
 								}
 								double max = Math.Round(flowrateValues.Max(), 3);
 								Window.Document.getElementById("DashMaxLps").setAttribute("value", max.ToString() + "max");
@@ -390,7 +385,7 @@ namespace Norvavan.Devices.FuelRigServer
 								double avg = Math.Round(LastTransaction.Value.Ltrs / LastTransaction.Value.TimeTaken, 3);
 								Window.Document.getElementById("DashAvgLps").setAttribute("value", avg.ToString() + "avg");
 								Window.Document.getElementById("DashAvgLps").style.height = (140.0 / yScale * avg).ToString() + "px";
-								Browser.InvokeScript("SetPolyline", "DashFlowratePolyline", string.Join(" ", points2));
+								Browser.InvokeScript("SetPolyline", "DashFlowratePolyline", string.Join(" ", points));
 							}
 						}
 					}
@@ -441,15 +436,13 @@ namespace Norvavan.Devices.FuelRigServer
 
 		private bool RefreshLastTransaction()
 		{
-			(HttpStatusCode, TRANSACTION) tuple = Helper.HttpGet<TRANSACTION>("http://" + IpAddress + "/LASTTRANSACTION");
-			HttpStatusCode key = tuple.Item1;
-			TRANSACTION value = tuple.Item2;
-			if (key == HttpStatusCode.OK)
+			var (status, value) = Helper.HttpGet<TRANSACTION>("http://" + IpAddress + "/LASTTRANSACTION");
+			if (status == HttpStatusCode.OK)
 			{
 				LastTransaction = value;
 				LastTransactionDrawn = false;
 			}
-			return key == HttpStatusCode.OK;
+			return status == HttpStatusCode.OK;
 		}
 
 		private void RefreshExcelSyncConfig()
@@ -487,17 +480,16 @@ namespace Norvavan.Devices.FuelRigServer
 				FillSyncTimer.Interval = SyncFrequency * 1000;
 				float fillTime = 99.9f;
 				string suffix = "s";
-				string[] address = FillTimeCell.Trim(new char[1] { '=' }).Split('!');
-				(Microsoft.Office.Interop.Excel.Application, Microsoft.Office.Interop.Excel.Worksheet) tuple = Helper.FindExcelWorksheet(address[0]);
-				Microsoft.Office.Interop.Excel.Worksheet item = tuple.Item2;
+				string[] address = FillTimeCell.Trim('=').Split('!');
+				var (_, worksheet) = Helper.FindExcelWorksheet(address[0]);
 				float value = 99.9f;
-				if (item != null)
+				if (worksheet != null)
 				{
 					try
 					{
-						if (float.TryParse(item.Range[address[1]].Value.ToString(), out value))
+						if (float.TryParse(worksheet.Range[address[1]].Value.ToString(), out value))
 						{
-							SetExcelCellColour(item, address[1], Microsoft.Office.Interop.Excel.XlRgbColor.rgbOrange);
+							SetExcelCellColour(worksheet, address[1], Excel.XlRgbColor.rgbOrange);
 							float flowRate = ((Config.Alps == 0f) ? Config.Elps : Config.Alps);
 							float density = LiveData.Density;
 							switch (ValueFormat)
@@ -527,16 +519,15 @@ namespace Norvavan.Devices.FuelRigServer
 									FillTime = (float)Math.Round(fillTime, 1),
 									Lock = 0
 								});
-								(HttpStatusCode, byte[]) tuple2 = Helper.HttpPost<byte[]>(url: "http://" + IpAddress + "/FUELREQUEST", postObject: raw, filename: null);
-								HttpStatusCode key = tuple2.Item1;
-								if (key == HttpStatusCode.OK)
+								var (status, _) = Helper.HttpPost<byte[]>(url: "http://" + IpAddress + "/FUELREQUEST", postObject: raw);
+								if (status == HttpStatusCode.OK)
 								{
-									SetExcelCellColour(item, address[1], Microsoft.Office.Interop.Excel.XlRgbColor.rgbGreen);
+									SetExcelCellColour(worksheet, address[1], Excel.XlRgbColor.rgbGreen);
 									if (Browser != null)
 									{
-										Browser.Dispatcher.Invoke(new Action(() => {
+										Browser.Dispatcher.Invoke(() => {
 											Browser.InvokeScript("SetExcelTime", value, suffix);
-										}));
+										});
 									}
 									FillSyncTimer.Start();
 									return;
@@ -547,19 +538,19 @@ namespace Norvavan.Devices.FuelRigServer
 					catch (Exception)
 					{
 					}
-					SetExcelCellColour(item, address[1], Microsoft.Office.Interop.Excel.XlRgbColor.rgbRed);
+					SetExcelCellColour(worksheet, address[1], Excel.XlRgbColor.rgbRed);
 				}
 				if (Browser != null)
 				{
-					Browser.Dispatcher.Invoke(new Action(() => {
+					Browser.Dispatcher.Invoke(() => {
 						Browser.InvokeScript("SetExcelTime", value, suffix);
-					}));
+					});
 				}
 				FillSyncTimer.Start();
 			}
 		}
 
-		private void SetExcelCellColour(Microsoft.Office.Interop.Excel.Worksheet worksheet, string address, Microsoft.Office.Interop.Excel.XlRgbColor colour)
+		private void SetExcelCellColour(Excel.Worksheet worksheet, string address, Excel.XlRgbColor colour)
 		{
 			if (AutoSyncFillTime != 0)
 			{
@@ -601,7 +592,7 @@ namespace Norvavan.Devices.FuelRigServer
 							System.Threading.Thread.Sleep(1000);
 						}
 					}
-					Microsoft.Office.Interop.Excel.Range title = worksheet.Range["A1", "AZ500"].Find("Fill #", System.Type.Missing, Microsoft.Office.Interop.Excel.XlFindLookIn.xlValues, Microsoft.Office.Interop.Excel.XlLookAt.xlWhole, Microsoft.Office.Interop.Excel.XlSearchOrder.xlByRows, Microsoft.Office.Interop.Excel.XlSearchDirection.xlNext, false, System.Type.Missing, System.Type.Missing);
+					Excel.Range title = worksheet.Range["A1", "AZ500"].Find("Fill #", System.Type.Missing, Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext, false, System.Type.Missing, System.Type.Missing);
 					if (title == null)
 					{
 						return;
@@ -629,9 +620,9 @@ namespace Norvavan.Devices.FuelRigServer
 						"Flowrate",
 						"Telemetry Id"
 					};
-					Microsoft.Office.Interop.Excel.Range rangeTop = worksheet.Cells[title.Row, 1];
-					Microsoft.Office.Interop.Excel.Range rangeBottom = worksheet.Cells[title.Row + 201, 50];
-					Microsoft.Office.Interop.Excel.Range range = worksheet.Range[rangeTop, rangeBottom];
+					Excel.Range rangeTop = worksheet.Cells[title.Row, 1];
+					Excel.Range rangeBottom = worksheet.Cells[title.Row + 201, 50];
+					Excel.Range range = worksheet.Range[rangeTop, rangeBottom];
 					object[,] objects = range.FormulaR1C1;
 					int count = 1;
 					string eventName = string.Empty;
@@ -661,7 +652,7 @@ namespace Norvavan.Devices.FuelRigServer
 						for (int col = 1; col < 50; col++)
 						{
 							string columnName = objects[1, col]?.ToString();
-							if (clear && !transaction.HasValue && clearEmptyColumns.Any((string x) => x == columnName))
+							if (clear && !transaction.HasValue && clearEmptyColumns.Any(x => x == columnName))
 							{
 								objects[row, col] = null;
 							}
@@ -742,7 +733,7 @@ namespace Norvavan.Devices.FuelRigServer
 										objects[row, col] = transaction.Value.DeadmanPercent;
 										break;
 									case "Flowrate":
-										objects[row, col] = (float)transaction.Value.Ltrs / (float)transaction.Value.TimeTaken;
+										objects[row, col] = transaction.Value.Ltrs / transaction.Value.TimeTaken;
 										break;
 									case "Telemetry Id":
 										objects[row, col] = null;
@@ -797,7 +788,7 @@ namespace Norvavan.Devices.FuelRigServer
 				{
 					SetBrowserValue<IHTMLInputElement>(Document, $"Quick{j + 1}", $"{Config.QuickFill[j]:0.0}");
 					SetBrowserValue<IHTMLSelectElement>(Document, $"Quick{j + 1}Type", Config.QuickFillType[j]);
-					Document.getElementById("QuickFills").children[j + 1].children[0].children[1].innerHTML = $"{Config.QuickFill[j]:0.0}<span>{unitNames[(int)Config.QuickFillType[j]]}</span>";
+					Document.getElementById("QuickFills").children[j + 1].children[0].children[1].innerHTML = $"{Config.QuickFill[j]:0.0}<span>{unitNames[Config.QuickFillType[j]]}</span>";
 				}
 				SetBrowserValue<IHTMLInputElement>(Document, "Elps", $"{Config.Elps:0.000}");
 				SetBrowserValue<IHTMLInputElement>(Document, "Alps", $"{Config.Alps:0.000}");
