@@ -25,7 +25,7 @@ namespace Norvavan
     /// </summary>
     public partial class MainWindow : Window
     {
-        #region Backgound Blur
+        #region Background Blur
 
         [DllImport("user32.dll")]
         private static extern int SetWindowCompositionAttribute(IntPtr hwnd, ref WindowCompositionAttributeData data);
@@ -70,7 +70,7 @@ namespace Norvavan
 
         public static List<Device> Devices = new List<Device>();
 
-        public static System.Windows.Forms.ContextMenu contextMenu1 = new System.Windows.Forms.ContextMenu();
+        public static System.Windows.Forms.ContextMenu TrayMenu = new System.Windows.Forms.ContextMenu();
 
         public class Device
         {
@@ -104,7 +104,7 @@ namespace Norvavan
                 Text = "E&xit"
             };
             exit.Click += new EventHandler(Exit_Click);
-            contextMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] { exit });
+            TrayMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] { exit });
 
 
 
@@ -113,7 +113,7 @@ namespace Norvavan
                 Icon = Properties.Resources.Norvavan_Icon,
                 Text = "Velrinex Technologies",
                 Visible = true,
-                ContextMenu = contextMenu1,
+                ContextMenu = TrayMenu,
             };
             NotifyIcon.Click += NotifyIcon_Click;
 
@@ -234,7 +234,7 @@ namespace Norvavan
             // Required for the window to display over access panel
             WindowInteropHelper helper = new WindowInteropHelper(this);
 
-            ShowAll = ((ushort)Keyboard.GetKeyStates(Key.LeftCtrl) & 0x0001) > 0;
+            ShowAll = (Keyboard.GetKeyStates(Key.LeftCtrl) & KeyStates.Down) != 0;
 
             foreach (var device in Devices)
             {
@@ -403,7 +403,7 @@ namespace Norvavan
                 }
                 else
                 {
-                    device.Status.Fill = new SolidColorBrush() { Color = Color.FromArgb((byte)0xff, (byte)device.Type.Theme[0], (byte)device.Type.Theme[1], (byte)device.Type.Theme[2]) };
+                    device.Status.Fill = new SolidColorBrush() { Color = Color.FromArgb(0xff, (byte)device.Type.Theme[0], (byte)device.Type.Theme[1], (byte)device.Type.Theme[2]) };
 
                     if (ShowAll)
                     {
@@ -449,7 +449,7 @@ namespace Norvavan
             {
                 if (device.Summary != null)
                 {
-                    bool shift = ((ushort)Keyboard.GetKeyStates(Key.LeftShift) & 0x0001) > 0;
+                    bool shift = (Keyboard.GetKeyStates(Key.LeftShift) & KeyStates.Down) != 0;
                     if (shift)
                     {
                         MessageBox.Show($"Firmware");
