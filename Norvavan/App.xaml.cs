@@ -40,11 +40,9 @@ namespace Norvavan
             }
             else
             {
-                var thread1 = new Thread(() =>
+                var updateThread = new Thread(() =>
                 {
-                    var results = Helper.HttpGet($"{WebAddress}/update/checkupdate/NORVAVAN?t=99&v={Assembly.GetExecutingAssembly().GetName().Version.Major}{Assembly.GetExecutingAssembly().GetName().Version.Minor}");
-                    HttpStatusCode status = results.Status;
-                    byte[] data = results.Data;
+                    var (status, _) = Helper.HttpGet($"{WebAddress}/update/checkupdate/NORVAVAN?t=99&v={Assembly.GetExecutingAssembly().GetName().Version.Major}{Assembly.GetExecutingAssembly().GetName().Version.Minor}");
                     if (status == HttpStatusCode.OK)
                     {
                         if (MessageBox.Show("An update file is available for NORVAVAN, would you like to apply it?", 
@@ -52,13 +50,13 @@ namespace Norvavan
                                             MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
                             Process.Start("NorvavanUpdate.exe");
-                            System.Windows.Application.Current.Dispatcher.Invoke((Action)(() => MainWin.Exit_Click (null, null)));
+                            System.Windows.Application.Current.Dispatcher.Invoke(() => MainWin.Exit_Click(null, null));
                         }
                     }
                 });
-                thread1.Name = "Update Thread";
-                thread1.Priority = ThreadPriority.Lowest;
-                thread1.Start();
+                updateThread.Name = "Update Thread";
+                updateThread.Priority = ThreadPriority.Lowest;
+                updateThread.Start();
 
                 if (e.Args.Length == 2)
                 {

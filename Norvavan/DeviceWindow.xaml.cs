@@ -19,7 +19,7 @@ namespace Norvavan
 
         internal DeviceWindow(Devices.DeviceBase device, string page = "Config")
         {
-            var assy = Assembly.GetExecutingAssembly();            
+            var assembly = Assembly.GetExecutingAssembly();
             string htmlString = string.Empty;
             string styleString = string.Empty;
 
@@ -28,7 +28,7 @@ namespace Norvavan
             Device = device;
 
             // Load the correct html page for display
-            using (Stream stream = assy.GetManifestResourceStream($"Norvavan.Devices.{device.Id}.{page}.html"))
+            using (Stream stream = assembly.GetManifestResourceStream($"Norvavan.Devices.{device.Id}.{page}.html"))
             {
                 using (var inputStream = new StreamReader(stream))
                 {
@@ -36,16 +36,16 @@ namespace Norvavan
 
                     // Instead of one main HTML to load sub sections of the control
                     // this code replaces a couple of config control variables
-                    if (device is Devices.FuelBowser.Device)
+                    if (device is Devices.FuelBowser.Device fuelBowser)
                     {
-                        htmlString = htmlString.Replace("{DRIVER}", ((Devices.FuelBowser.Device)Device).Config.DriverLabel);
-                        htmlString = htmlString.Replace("{CAR}", ((Devices.FuelBowser.Device)Device).Config.CarLabel);
+                        htmlString = htmlString.Replace("{DRIVER}", fuelBowser.Config.DriverLabel);
+                        htmlString = htmlString.Replace("{CAR}", fuelBowser.Config.CarLabel);
                     }
                 }
             }
 
             // Load the global style for display
-            using (Stream stream = assy.GetManifestResourceStream("Norvavan.Devices.GlobalStyles.css"))
+            using (Stream stream = assembly.GetManifestResourceStream("Norvavan.Devices.GlobalStyles.css"))
             {
                 using (var inputStream = new StreamReader(stream))
                 {
@@ -58,7 +58,7 @@ namespace Norvavan
             }
 
             // Load the device style for display
-            using (Stream stream = assy.GetManifestResourceStream($"Norvavan.Devices.{device.Id}.Styles.css"))
+            using (Stream stream = assembly.GetManifestResourceStream($"Norvavan.Devices.{device.Id}.Styles.css"))
             {
                 using (var inputStream = new StreamReader(stream))
                 {
