@@ -176,7 +176,7 @@ namespace Norvavan
             return (null, null);
         }
 
-        public static (HttpStatusCode status, byte[] result) HttpGet(string url, HttpMethod method, byte[] postBuffer = null, int timeout = 5000, string filename = "")
+        public static (HttpStatusCode status, byte[] result) HttpRequest(string url, HttpMethod method, byte[] postBuffer = null, int timeout = 5000, string filename = "")
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method.Method;
@@ -241,9 +241,7 @@ namespace Norvavan
 
         public static (HttpStatusCode status, string result) HttpGetString(string url)
         {
-            var rval = HttpGet(url, HttpMethod.Get);
-            var status = rval.status;
-            var buffer = rval.result;
+            var (status, buffer) = HttpRequest(url, HttpMethod.Get);
             if (status == HttpStatusCode.OK)
             {
                 return (status, Encoding.UTF8.GetString(buffer));
@@ -254,9 +252,7 @@ namespace Norvavan
 
         public static (HttpStatusCode Status, byte[] Data) HttpGet(string url)
         {
-            var rval = HttpGet(url, HttpMethod.Get);
-            var status = rval.status;
-            var buffer = rval.result;
+            var (status, buffer) = HttpRequest(url, HttpMethod.Get);
             if (status == HttpStatusCode.OK)
             {
                 return (status, buffer);
@@ -267,9 +263,7 @@ namespace Norvavan
 
         public static (HttpStatusCode status, T result) HttpGet<T>(string url)
         {
-            var rval = HttpGet(url, HttpMethod.Get);
-            var status = rval.status;
-            var buffer = rval.result;
+            var (status, buffer) = HttpRequest(url, HttpMethod.Get);
             if (status == HttpStatusCode.OK)
             {
                 return (status, ByteArrayToStructure<T>(buffer));
@@ -280,9 +274,7 @@ namespace Norvavan
 
         public static (HttpStatusCode status, T result) HttpPost<T>(string url, byte[] postBuffer, string filename = null)
         {
-            var rval = HttpGet(url, HttpMethod.Post, postBuffer, filename: filename);
-            var status = rval.status;
-            var buffer = rval.result;
+            var (status, buffer) = HttpRequest(url, HttpMethod.Post, postBuffer, filename: filename);
             if (status == HttpStatusCode.OK)
             {
                 return (status, ByteArrayToStructure<T>(buffer));
@@ -294,9 +286,7 @@ namespace Norvavan
         public static (HttpStatusCode HttpStatusCode, byte[] Response) HttpPost<T>(string url, T postObject, string filename = null)
         {
             var postBuffer = StructureToByteArray<T>(postObject);
-            var rval = HttpGet(url, HttpMethod.Post, postBuffer, 30000, filename);
-            var status = rval.status;
-            var buffer = rval.result;
+            var (status, buffer) = HttpRequest(url, HttpMethod.Post, postBuffer, 30000, filename);
 
             if (status == HttpStatusCode.OK)
             {

@@ -4,7 +4,7 @@ using System.Net.Http;
 
 namespace NorvavanUpdate {
     internal static class Helper {
-        public static (HttpStatusCode httpCode, byte[] returnData) HttpGet(string url, HttpMethod method, byte[] postBuffer = null, int timeout = 5000) {
+        public static (HttpStatusCode httpCode, byte[] returnData) HttpRequest(string url, HttpMethod method, byte[] postBuffer = null, int timeout = 5000) {
             var request = (HttpWebRequest) WebRequest.Create(url);
 
             //Some default values
@@ -51,7 +51,7 @@ namespace NorvavanUpdate {
         }
 
         public static (HttpStatusCode httpCode, byte[] result) HttpGet(string url) {
-            var (httpStatusCode, returnData) = HttpGet(url, HttpMethod.Get);
+            var (httpStatusCode, returnData) = HttpRequest(url, HttpMethod.Get);
 
             return httpStatusCode == HttpStatusCode.OK ? (httpStatusCode, returnData) : (httpStatusCode, null);
         }

@@ -28,7 +28,7 @@ namespace NorvavanUpdate {
             Console.WriteLine("Downloading latest NORVAVAN.");
 
             //Download file
-            var (httpCode, fileData) = Helper.HttpGet(WebAddress + "/update/getupdate/NORVAVAN?t=99&v=0", HttpMethod.Get, null, 20000);
+            var (httpCode, fileData) = Helper.HttpRequest(WebAddress + "/update/getupdate/NORVAVAN?t=99&v=0", HttpMethod.Get, null, 20000);
 
             if (httpCode == HttpStatusCode.OK) {
                 Console.WriteLine("Installing NORVAVAN.");
