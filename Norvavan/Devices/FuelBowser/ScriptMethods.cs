@@ -35,8 +35,8 @@ namespace Norvavan.Devices.FuelBowser
         public void CheckPin(string pinCode)
         {
             if (pinCode == null || pinCode.Length < 4) pinCode = "xxxx";
-            int[] intarr = pinCode.Select(x => (byte)x - '0').ToArray();
-            if (intarr.Length == 4 && FuelBowser.Config.PinCode[0] == intarr[0] && FuelBowser.Config.PinCode[1] == intarr[1] && FuelBowser.Config.PinCode[2] == intarr[2] && FuelBowser.Config.PinCode[3] == intarr[3])
+            int[] code = pinCode.Select(x => (byte)x - '0').ToArray();
+            if (code.Length == 4 && FuelBowser.Config.PinCode[0] == code[0] && FuelBowser.Config.PinCode[1] == code[1] && FuelBowser.Config.PinCode[2] == code[2] && FuelBowser.Config.PinCode[3] == code[3])
             {
                 Document.getElementById("PinArea").style.display = "none";
                 Document.getElementById("Settings").style.display = "inline";
@@ -60,9 +60,9 @@ namespace Norvavan.Devices.FuelBowser
                     FuelBowser.Config.Drivers[i].Capacity = Helper.ToFloat(((HTMLInputElement)Document.getElementById($"Car{i + 1}Capacity")).value);
                 }
 
-                bool bF = (int)Browser.InvokeScript("GetTemperatureUnit") == 1;                // 0 = C, 1 = F
-                float maxD = Helper.ToFloat(((HTMLInputElement)Document.getElementById($"FuelDensity{(bF ? 9 : 10)}")).value);
-                float minD = Helper.ToFloat(((HTMLInputElement)Document.getElementById($"FuelDensity{(bF ? 27 : 35)}")).value);
+                bool fahrenheit = (int)Browser.InvokeScript("GetTemperatureUnit") == 1;                // 0 = C, 1 = F
+                float maxD = Helper.ToFloat(((HTMLInputElement)Document.getElementById($"FuelDensity{(fahrenheit ? 9 : 10)}")).value);
+                float minD = Helper.ToFloat(((HTMLInputElement)Document.getElementById($"FuelDensity{(fahrenheit ? 27 : 35)}")).value);
                 float interval = (maxD - minD) / 25;
                 float start = maxD + 9 * interval;
                 for (int i = 0; i <= 39; i++)
@@ -329,8 +329,8 @@ namespace Norvavan.Devices.FuelBowser
             DateTime.TryParse($"{t.Year}-{t.Month + 1}-{t.Day} {t.Hour}:{t.Minute}:{t.Second}", out DateTime dt);
             string deliveredKg = string.Format("{0:0.0}", DeviceBase.GetWeight(t.StartKg - t.FinishKg, FuelBowser.Config.ShowAsKg));
             float deliveredLtrs = (t.StartKg - t.FinishKg) / (t.Density / 1000);
-            string m = new string[] { "Fill Up", "Drain Down" }[t.Method];
-            string l = new string[] { $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"Fuel Rig", $"Container", $"Dump Churn" }[t.Target];
+            string method = new string[] { "Fill Up", "Drain Down" }[t.Method];
+            string target = new string[] { $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"Fuel Rig", $"Container", $"Dump Churn" }[t.Target];
 
             Document.getElementById("TransactionDateTime").innerHTML = dt.ToString();
             Document.getElementById("TransactionEvent").innerHTML = WebUtility.HtmlEncode(t.Event);
@@ -338,8 +338,8 @@ namespace Norvavan.Devices.FuelBowser
             Document.getElementById("TransactionDriver").innerHTML = WebUtility.HtmlEncode(t.Number.ToString());
             Document.getElementById("TransactionName").innerHTML = WebUtility.HtmlEncode(t.Name);
             Document.getElementById("TransactionTeam").innerHTML = WebUtility.HtmlEncode(t.Team);
-            Document.getElementById("TransactionMethod").innerHTML = m;
-            Document.getElementById("TransactionTarget").innerHTML = WebUtility.HtmlEncode(l);
+            Document.getElementById("TransactionMethod").innerHTML = method;
+            Document.getElementById("TransactionTarget").innerHTML = WebUtility.HtmlEncode(target);
             Document.getElementById("TransactionStartWeight").innerHTML = string.Format("{0:0.0}", DeviceBase.GetWeight(t.StartKg, FuelBowser.Config.ShowAsKg));
             Document.getElementById("TransactionStartFluid").innerHTML = string.Format("{0:0.0}", t.StartKg / (t.Density / 1000));
             Document.getElementById("TransactionEndWeight").innerHTML = string.Format("{0:0.0}", DeviceBase.GetWeight(t.FinishKg, FuelBowser.Config.ShowAsKg));
@@ -538,11 +538,11 @@ namespace Norvavan.Devices.FuelBowser
                                 byte[] b = response.Response.Skip(i).Take(sizeofTransaction).ToArray();
                                 TRANSACTION t = Helper.ByteArrayToStructure<TRANSACTION>(b);
                                 DateTime dt = new DateTime(t.Year, t.Month + 1, t.Day, t.Hour, t.Minute, t.Second);
-                                DateTime dt2 = new DateTime(t.Year, t.Month + 1, t.Day, t.FHour, t.FMinute, t.FSecond);
+                                DateTime finish = new DateTime(t.Year, t.Month + 1, t.Day, t.FHour, t.FMinute, t.FSecond);
 
-                                string m = new string[] { "Fill Up", "Drain Down" }[t.Method];
-                                string l = new string[] { $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"Fuel Rig", $"Container", $"Dump Churn" }[t.Target];
-                                string driver = l;
+                                string method = new string[] { "Fill Up", "Drain Down" }[t.Method];
+                                string target = new string[] { $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"{FuelBowser.Config.CarLabel} {t.Number}", $"Fuel Rig", $"Container", $"Dump Churn" }[t.Target];
+                                string driver = target;
                                 if (t.Target < 3) driver = $"{t.Number}, {t.Name}, {t.Team}";
 
                                 worksheet.Cells[row, 1].Value = row - 1;                                // Fill #
@@ -550,9 +550,9 @@ namespace Norvavan.Devices.FuelBowser
                                 worksheet.Cells[row, 3].Value = driver;                                 // Driver
                                 worksheet.Cells[row, 4].Value = t.Event;                                // Event
                                 worksheet.Cells[row, 5].Value = t.Session;                              // Session
-                                worksheet.Cells[row, 6].Value = m;                                      // Method
-                                worksheet.Cells[row, 7].Value = l;                                      // Target
-                                worksheet.Cells[row, 8].Value = dt2;                                    // Finish
+                                worksheet.Cells[row, 6].Value = method;                                 // Method
+                                worksheet.Cells[row, 7].Value = target;                                 // Target
+                                worksheet.Cells[row, 8].Value = finish;                                 // Finish
                                 worksheet.Cells[row, 9].Value = t.Duration;                             // Duration
                                 worksheet.Cells[row, 10].Value = t.StartKg;                             // Start Kg
                                 worksheet.Cells[row, 11].Value = Helper.Kgs2Lbs(t.StartKg);             // Start Lb

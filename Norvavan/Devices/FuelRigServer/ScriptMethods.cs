@@ -483,10 +483,10 @@ namespace Norvavan.Devices.FuelRigServer
 
                 float density = 0.0f;
                 float minmax = 0.0f;
-                int u = (int)Browser.InvokeScript("GetTemperatureUnit");
+                int temperatureUnit = (int)Browser.InvokeScript("GetTemperatureUnit");
                 float min = Helper.ToFloat(((IHTMLInputElement)Document.getElementById("FuelDensity10")).value);
                 float max = Helper.ToFloat(((IHTMLInputElement)Document.getElementById("FuelDensity35")).value);
-                if (u == 1)
+                if (temperatureUnit == 1)
                 {
                     min = Helper.ToFloat(((IHTMLInputElement)Document.getElementById("FuelDensity9")).value);
                     max = Helper.ToFloat(((IHTMLInputElement)Document.getElementById("FuelDensity27")).value);
