@@ -36,6 +36,8 @@ namespace NorvavanUpdate {
                 try {
                     //Write file
                     File.WriteAllBytes(@".\Easi.zip", fileData);
+                    //Open the new version first, so a broken download leaves the installed one in place
+                    using var archive = ZipFile.OpenRead(@".\Easi.zip");
                     //Clean up any old files used by NORVAVAN
                     foreach (var file in Files) {
                         if (File.Exists(@".\" + file)) {
@@ -43,16 +45,21 @@ namespace NorvavanUpdate {
                         }
                     }
 
-                    //Install new version
-                    ZipFile.ExtractToDirectory(@".\Easi.zip", @".");
+                    //Install new version, over the files that it replaces
+                    foreach (var entry in archive.Entries) {
+                        var path = Path.GetFullPath(entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        if (entry.Name.Length > 0) entry.ExtractToFile(path, true);
+                    }
 
                     Console.WriteLine("NORVAVAN has been installed.");
 
                     //Start NORVAVAN and exit Updater
                     Process.Start("Norvavan.exe");
                     Thread.Sleep(1000);
-                } catch (Exception) {
-                    Console.WriteLine("NORVAVAN failed to install.");
+                } catch (Exception ex) {
+                    Console.WriteLine("NORVAVAN failed to install: " + ex.Message);
+                    Console.ReadKey();
                 }
             } else {
                 Console.WriteLine("Unable to update NORVAVAN, check your internet connection.");

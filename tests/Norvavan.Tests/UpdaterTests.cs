@@ -13,10 +13,12 @@ namespace Norvavan.Tests
     /// </summary>
     public class UpdaterTests
     {
-        private static (string Folder, Process Process) StartUpdater(string webAddress)
+        private static (string Folder, Process Process) StartUpdater(string webAddress, params string[] installedFiles)
         {
             var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
+            foreach (var name in installedFiles)
+                File.WriteAllText(Path.Combine(folder, name), "installed " + name);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorvavanUpdate.exe"), Path.Combine(folder, "NorvavanUpdate.exe"));
             File.WriteAllText(Path.Combine(folder, "NorvavanUpdate.exe.config"),
                 $"<configuration><appSettings><add key=\"WebAddress\" value=\"{webAddress}\" /></appSettings></configuration>");
@@ -51,7 +53,7 @@ namespace Norvavan.Tests
 
             using (var server = new FakeServer(HttpStatusCode.OK, release))
             {
-                var (folder, updater) = StartUpdater(server.Url);
+                var (folder, updater) = StartUpdater(server.Url, "first.txt");
                 string output = updater.StandardOutput.ReadToEnd();
 
                 Assert.True(updater.WaitForExit(30000));
@@ -59,6 +61,22 @@ namespace Norvavan.Tests
                 Assert.Contains("NORVAVAN has been installed.", output);
                 Assert.Equal("release first.txt", File.ReadAllText(Path.Combine(folder, "first.txt")));
                 Assert.Equal("release second.txt", File.ReadAllText(Path.Combine(folder, "second.txt")));
+            }
+        }
+
+        [Fact]
+        public void TheUpdaterKeepsTheInstalledVersionWhenTheDownloadIsNoArchiveAndSaysWhy()
+        {
+            using (var server = new FakeServer(HttpStatusCode.OK, Encoding.UTF8.GetBytes("no archive")))
+            {
+                // .\norvavan.exe is the path that the updater removes before it installs
+                var (folder, updater) = StartUpdater(server.Url, @".\norvavan.exe");
+                updater.StandardInput.WriteLine("x");
+                string output = updater.StandardOutput.ReadToEnd();
+
+                Assert.True(updater.WaitForExit(30000));
+                Assert.Matches("NORVAVAN failed to install: .+", output);
+                Assert.Equal(@"installed .\norvavan.exe", File.ReadAllText(Path.Combine(folder, @".\norvavan.exe")));
             }
         }
 
