@@ -767,8 +767,9 @@ namespace Norvavan.Devices.FuelRigServer
                 }
                 Document.getElementById("TransactionList").innerHTML = string.Join(string.Empty, tList);
                 Document.getElementById("TransactionSummary").style.display = "block";
-                if (Transactions.Count > 0)
-                    GetTelemetry(null, Transactions.First().TelemetryId);
+                TRANSACTION newest = Transactions.FirstOrDefault(t => t.Year >= 1900);
+                if (newest.Year >= 1900)
+                    GetTelemetry(null, newest.TelemetryId);
             }
             else
             {

@@ -561,9 +561,10 @@ namespace Norvavan.Devices.SimpleTimer
                 Document.getElementById("TransactionList").innerHTML = string.Join(string.Empty, trxList);
                 Document.getElementById("TransactionSummary").style.display = "block";
 
-                if (Transactions.Count > 0)
+                var newest = Transactions.FirstOrDefault(trx => trx.Year >= 1900 && trx.Year <= 2100);
+                if (newest.Year >= 1900)
                 {
-                    GetTelemetry(null, Transactions.First().TelemetryId);
+                    GetTelemetry(null, newest.TelemetryId);
                 }
             }
             else
