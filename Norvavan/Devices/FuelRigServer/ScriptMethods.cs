@@ -244,6 +244,7 @@ namespace Norvavan.Devices.FuelRigServer
                 {
                     MessageBox.Show("Unable to find fuel rig.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     Window.Close();
+                    return;
                 }
                 MessageBox.Show("An error occured while trying to clear the log file.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }

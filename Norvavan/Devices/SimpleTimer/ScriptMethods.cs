@@ -92,6 +92,7 @@ namespace Norvavan.Devices.SimpleTimer
                 {
                     System.Windows.MessageBox.Show("Unable to find simple timer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     Window.Close();
+                    return;
                 }
                 
                 System.Windows.MessageBox.Show("An error occured while trying to clear the log file.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
