@@ -63,9 +63,9 @@ namespace Norvavan.Devices.SimpleTimer
         private void Device_OnConfigChange()
         {
             (System.Net.HttpStatusCode statusCode, CONFIG response) = Helper.HttpGet<CONFIG>($"http://{IpAddress}/CONFIG");
-            Config = response;
             if (statusCode == System.Net.HttpStatusCode.OK)
             {
+                Config = response;
                 FriendlyName = Config.DeviceName;
 
                 Theme[0] = Config.ThemeR;
