@@ -392,7 +392,7 @@ namespace Norvavan
             try
             {
 
-                if (string.IsNullOrEmpty(device.Summary))
+                if (string.IsNullOrEmpty(device.Summary) || device.Summary.Contains("update"))
                 {
                     if (device.Summary != null)
                     {
