@@ -233,7 +233,10 @@ namespace Norvavan
             {
                 if (e.Response != null)
                 {
-                    return (((HttpWebResponse)e.Response).StatusCode, Encoding.UTF8.GetBytes(((HttpWebResponse)e.Response).StatusDescription));
+                    using (e.Response)
+                    {
+                        return (((HttpWebResponse)e.Response).StatusCode, Encoding.UTF8.GetBytes(((HttpWebResponse)e.Response).StatusDescription));
+                    }
                 }
                 return (HttpStatusCode.Gone, null);
             }

@@ -43,7 +43,9 @@ namespace NorvavanUpdate {
                 }
             } catch (WebException ex) {
                 if (ex.Response != null) {
-                    return (((HttpWebResponse) ex.Response).StatusCode, null);
+                    using (ex.Response) {
+                        return (((HttpWebResponse) ex.Response).StatusCode, null);
+                    }
                 }
 
                 return (HttpStatusCode.Gone, null);
