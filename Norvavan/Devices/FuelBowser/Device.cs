@@ -418,7 +418,7 @@ namespace Norvavan.Devices.FuelBowser
                                         values[i, j] = new[] { "Fill Up", "Drain Down" }[transaction.Value.Method];
                                         break;
                                     case "Target":
-                                        values[i, j] = new[] { $"{Config.CarLabel} {transaction.Value.Number}", $"{Config.CarLabel} {transaction.Value.Number}", $"{Config.CarLabel}  {transaction.Value.Number}", "Fuel Rig", "Container", "Dump Churn" }[transaction.Value.Target];
+                                        values[i, j] = new[] { $"{Config.CarLabel} {transaction.Value.Number}", $"{Config.CarLabel} {transaction.Value.Number}", $"{Config.CarLabel} {transaction.Value.Number}", "Fuel Rig", "Container", "Dump Churn" }[transaction.Value.Target];
                                         break;
                                     case "Finish":
                                         values[i, j] = new DateTime(transaction.Value.Year, transaction.Value.Month + 1, transaction.Value.Day, transaction.Value.FHour, transaction.Value.FMinute, transaction.Value.FSecond);
